@@ -70,7 +70,7 @@ namespace Garrario {
         Result shown; Query shownQ;
         int[] order = new int[0];
         List<Item> remote = new List<Item>();
-        int gen, redraws, sortCol = -1; bool sortDesc;
+        int gen, redraws, sortCol = -1; bool sortDesc, fresh;
         Store lastSt; int lastVer = -1;
         readonly Action onThumb, onIdx;
 
@@ -224,10 +224,10 @@ namespace Garrario {
 
         // ---------- 찾기 ----------
         void SetType(int k) {
+            if (k != type) SetView(k == 3 || k == 4);   // 사진·영상은 그림 칸으로
             type = k;
             for (int i = 0; i < chips.Length; i++) StyleBtn(chips[i], i == k);
             Chips();
-            if (k == 3 || k == 4) SetView(true);   // 사진·영상은 그림 칸으로
         }
 
         /// <summary>
@@ -237,6 +237,8 @@ namespace Garrario {
         /// </summary>
         void Go(bool live, bool sync = false) {
             int my = ++gen;
+            // 새 검색이 아직 안 나왔으면 다시 찾기도 새 검색으로 (맨 위 고르기·정렬 풀기)
+            if (!live) fresh = true; else if (fresh) live = false;
             string text = box.Text;
             if (text.Trim().Length == 0 && type == 0) { ShowQuick(); return; }
             var st = app.idx.store;
@@ -258,6 +260,7 @@ namespace Garrario {
 
         void Apply(Result r, bool live, int my) {
             if (my != gen || IsDisposed) return;
+            if (!live) fresh = false;
             if (live && Same(r, shown)) { shown = r; return; }
             var keep = live && shown != null ? Selected().Select(i => RowAt(i).full).ToList() : null;
             shown = r; shownQ = r.q; remote = new List<Item>(); redraws++;
@@ -347,7 +350,7 @@ namespace Garrario {
         }
 
         void ShowQuick() {
-            quickOn = true; shown = null; shownQ = null; order = new int[0]; remote = new List<Item>();
+            quickOn = true; fresh = false; shown = null; shownQ = null; order = new int[0]; remote = new List<Item>();
             quick.tiles.Clear(); quick.examples.Clear(); quick.recents.Clear();
             Tile("\uE787", "오늘 바뀐 파일", "오늘 만들거나 고친 것", "오늘", 0);
             Tile("\uE8A5", "문서", "한글·워드·엑셀·PDF", "", 2);
