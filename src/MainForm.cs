@@ -529,7 +529,7 @@ namespace Garrario {
             foreach (string f in files) {
                 try {
                     string name = Path.GetFileName(f.TrimEnd('\\', '/')), to = Path.Combine(dest, name);
-                    if (move && string.Equals(Path.GetDirectoryName(f), dest, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (move && string.Equals(Norm(to), Norm(f), StringComparison.OrdinalIgnoreCase)) continue;   // 제자리로 옮기기
                     for (int k = 2; File.Exists(to) || Directory.Exists(to); k++)
                         to = Path.Combine(dest, Path.GetFileNameWithoutExtension(name) + " (" + k + ")" + Path.GetExtension(name));
                     bool dir = Directory.Exists(f);
@@ -541,6 +541,8 @@ namespace Garrario {
             if (move) try { Clipboard.Clear(); } catch { }
             if (n > 0) status.Text = n + "개를 " + dest + " 에 " + (move ? "옮겼어요" : "복사했어요");
         }
+
+        static string Norm(string p) { return Path.GetFullPath(p.Replace('\\', Path.DirectorySeparatorChar)); }
 
         static void CopyDir(string from, string to) {
             Directory.CreateDirectory(to);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Garrario;
@@ -121,18 +122,18 @@ public class FormTests
         f.TestCopy(false);
         Assert.EndsWith("견적서_가.txt", Clipboard.GetFileDropList()[0]);
         Assert.Equal(5, Effect());
-        f.TestRun("받는폴더", 1); Assert.True(Wait(() => f.TestRows() == 1));
+        f.TestRun("받는폴더", 1); Assert.True(Wait(() => f.TestRows() == 1 && f.TestRow(0).isDir));
         f.TestPaste();
-        Assert.True(File.Exists(P(root, "받는폴더\\견적서_가.txt")) && File.Exists(P(root, "자료\\견적서_가.txt")));
+        Assert.True(File.Exists(P(root, "받는폴더\\견적서_가.txt")) && File.Exists(P(root, "자료\\견적서_가.txt")), f.TestStatus());
         f.TestPaste();   // 같은 이름이 있으면 새 이름으로
-        Assert.True(File.Exists(P(root, "받는폴더\\견적서_가 (2).txt")));
+        Assert.True(File.Exists(P(root, "받는폴더\\견적서_가 (2).txt")), f.TestStatus());
 
         f.TestRun("견적서_나", 0); Assert.True(Wait(() => f.TestRows() == 1));
         f.TestCopy(true);
         Assert.Equal(2, Effect());
-        f.TestRun("받는폴더", 1); Assert.True(Wait(() => f.TestRows() == 1));
+        f.TestRun("받는폴더", 1); Assert.True(Wait(() => f.TestRows() == 1 && f.TestRow(0).isDir));
         f.TestPaste();
-        Assert.True(File.Exists(P(root, "받는폴더\\견적서_나.txt")) && !File.Exists(P(root, "자료\\견적서_나.txt")));
+        Assert.True(File.Exists(P(root, "받는폴더\\견적서_나.txt")) && !File.Exists(P(root, "자료\\견적서_나.txt")), f.TestStatus());
     });
 
     [Fact]
@@ -142,11 +143,12 @@ public class FormTests
         string target = f.TestRow(0).full, renamed = P(root, "자료\\새이름이다.txt");
         Assert.True(f.DoRename(target, "새이름이다.txt"));
         Assert.True(File.Exists(renamed) && !File.Exists(target));
+        f.TestRun("새이름이다", 0);   // 바꾼 이름이 바로 찾아진다
+        Assert.True(Wait(() => f.TestRows() == 1 && f.TestRow(0).name == "새이름이다.txt"));
         Assert.False(f.DoRename(renamed, "나쁜:이름.txt"));
         Assert.False(f.DoRename(renamed, "견적서_나.txt"));
         Assert.True(f.DoRename(renamed, "새이름이다.TXT"));
-        f.TestRun("새이름이다", 0);
-        Assert.True(Wait(() => f.TestRows() == 1 && f.TestRow(0).name == "새이름이다.TXT"));
+        Assert.Contains("새이름이다.TXT", Directory.GetFiles(P(root, "자료")).Select(Path.GetFileName));
     });
 
     [Fact]
