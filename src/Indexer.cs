@@ -193,7 +193,7 @@ internal sealed class Indexer {
   private void StartWatch(List<string> roots)
   {
     foreach(string root in roots)try{
-      var w=new FileSystemWatcher(root.EndsWith("\\")?root:root+"\\");
+      var w=new FileSystemWatcher(root.EndsWith("\\")?root:root+Path.DirectorySeparatorChar);
       w.IncludeSubdirectories=true;w.InternalBufferSize=65536;
       w.NotifyFilter=NotifyFilters.FileName|NotifyFilters.DirectoryName|NotifyFilters.Size|NotifyFilters.LastWrite;
       w.Created+=delegate(object s,FileSystemEventArgs e){Push(1,e.FullPath,null);};
@@ -298,10 +298,10 @@ internal sealed class Indexer {
       if(path.Length==rp.Length&&string.Equals(path,rp,StringComparison.OrdinalIgnoreCase)){return r;}
       // Requiring a backslash right after the prefix keeps root "D:\Data" from matching
       // "D:\Database".
-      if(path.Length>rp.Length&&path[rp.Length]=='\\'
+      if(path.Length>rp.Length&&(path[rp.Length]=='\\'||path[rp.Length]==Path.DirectorySeparatorChar)
         &&path.StartsWith(rp,StringComparison.OrdinalIgnoreCase)){cur=r;rest=path.Substring(rp.Length+1);break;}}
     if(cur<0)return-1;
-    foreach(string seg in rest.Split('\\'))
+    foreach(string seg in rest.Split('\\',Path.DirectorySeparatorChar))
     {
       if(seg.Length==0)continue;
       var key=KeyOf(seg);int nxt=-1;
