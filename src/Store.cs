@@ -21,20 +21,21 @@ internal sealed class Store {
   public byte[] nb; public int[] off,len; public byte[] fl; public int[] par; public long[] size; public uint[] time;
   public static Action<string> Diag;
   internal int used;               // bytes of nb in use
+  byte[] pair;                     // the nb current when off and len were last replaced
   int propFrom;                    // lowest entry marked deleted since the last Propagate
   sealed class NoiseSet{public HashSet<int> set;public int at;}
   volatile NoiseSet noise;
   static readonly byte[] noiseName=Encoding.UTF8.GetBytes("appdata");
   public Store(int entryCapacity,int nameByteCapacity){
     int n=Math.Max(16,entryCapacity);
-    nb=new byte[Math.Max(256,nameByteCapacity)];off=new int[n];len=new int[n];fl=new byte[n];par=new int[n];size=new long[n];time=new uint[n];
+    pair=nb=new byte[Math.Max(256,nameByteCapacity)];off=new int[n];len=new int[n];fl=new byte[n];par=new int[n];size=new long[n];time=new uint[n];
   }
   static void D(string m){var d=Diag;if(d!=null)try{d(m);}catch{}}
   /// <summary>Grows by replacing arrays, never touching one an older Snap holds.</summary>
   void Grow(int n,int bytes){
-    if(n>off.Length){int c=Math.Max(n,off.Length+off.Length/2);
-      Array.Resize(ref off,c);Array.Resize(ref len,c);Array.Resize(ref fl,c);Array.Resize(ref par,c);Array.Resize(ref size,c);Array.Resize(ref time,c);}
     if(bytes>nb.Length)Array.Resize(ref nb,Math.Max(bytes,nb.Length+nb.Length/2));
+    if(n>off.Length){int c=Math.Max(n,off.Length+off.Length/2);
+      Array.Resize(ref off,c);Array.Resize(ref len,c);Array.Resize(ref fl,c);Array.Resize(ref par,c);Array.Resize(ref size,c);Array.Resize(ref time,c);pair=nb;}
   }
   public Snap Snapshot(){lock(lk)return new Snap{st=this,count=count,version=version,nb=nb,off=off,len=len,fl=fl,par=par,size=size,time=time};}
   /// <summary>Appends b's entries as children of parent (-1 for a root); returns the first index.</summary>
@@ -87,11 +88,13 @@ internal sealed class Store {
   /// <summary>
   /// Writes the new name after the used bytes and points the entry at it. Room for the longer of
   /// the old and new name is kept, so a reader pairing the new offset with the old length stays in
-  /// range; when nb must grow, off and len are replaced too so older Snaps keep their own pairs.
+  /// range. If nb was replaced since off and len were, those are replaced too, so an older Snap never
+  /// sees an offset past the end of its own nb.
   /// </summary>
   public void Rename(int i,string newName){
     var b=new Batch();b.Add(newName,0,0,0);
-    if(used+Math.Max(b.used,len[i])>nb.Length){Grow(0,used+Math.Max(b.used,len[i]));off=(int[])off.Clone();len=(int[])len.Clone();}
+    Grow(0,used+Math.Max(b.used,len[i]));
+    if(nb!=pair){off=(int[])off.Clone();len=(int[])len.Clone();pair=nb;}
     Buffer.BlockCopy(b.nb,0,nb,used,b.used);
     off[i]=used;len[i]=b.ln[0];fl[i]=(byte)(fl[i]&~32|b.f[0]&32);used+=b.used;
     noise=null;version++;
@@ -99,8 +102,8 @@ internal sealed class Store {
   /// <summary>Releases the slack of a store built with room for a whole drive.</summary>
   public void Trim(){
     int c=count,n=c+c/8+1024,bytes=used+used/8+65536;
-    if(off.Length>n+n/4){Array.Resize(ref off,n);Array.Resize(ref len,n);Array.Resize(ref fl,n);Array.Resize(ref par,n);Array.Resize(ref size,n);Array.Resize(ref time,n);}
     if(nb.Length>bytes+bytes/4)Array.Resize(ref nb,bytes);
+    if(off.Length>n+n/4){Array.Resize(ref off,n);Array.Resize(ref len,n);Array.Resize(ref fl,n);Array.Resize(ref par,n);Array.Resize(ref size,n);Array.Resize(ref time,n);pair=nb;}
   }
   /// <summary>
   /// Indexes of folders named AppData, whose contents rank below the user's own files. Built once,
