@@ -81,6 +81,8 @@ public class IndexTests : IDisposable
         Result r = Q(st.Snapshot(), "");
         Assert.True(r.recent);
         Assert.Equal(7, r.count);   // 파일 8개 중 AppData 속 하나 빼고
+        // 뿌리 이름은 경로 전체라 경로에 AppData 가 들어 있어도 뿌리는 덜 중요한 폴더가 아니다.
+        Assert.Equal(1, Q(Scan(P("AppData"), new Excludes(null)).Snapshot(), "").count);
     }
 
     [Fact]
