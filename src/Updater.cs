@@ -153,7 +153,7 @@ namespace Garrario {
             foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories)) {
                 // rel is the path below src, so src\bin\Garrario.exe lands at
                 // home\bin\Garrario.exe.
-                string rel = f.Substring(src.Length).TrimStart('\\'); string dst = Path.Combine(app.home, rel);
+                string rel = f.Substring(src.Length).TrimStart('\\', Path.DirectorySeparatorChar); string dst = Path.Combine(app.home, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(dst));
                 // Each file is first copied to a .새판 sibling and then swapped in with
                 // File.Replace, or moved if it is new. Files in home that are not in the archive
