@@ -224,9 +224,10 @@ public class FormTests
     {
         string dir = Path.Combine(Path.GetTempPath(), "czuse_" + Guid.NewGuid().ToString("N").Substring(0, 6)), log = Path.Combine(dir, "use.log");
         Settings.Dir = dir; Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("CZ_BROADCAST", "127.0.0.1");   // 자동 찾기 신호는 이 컴퓨터 안에만
         try
         {
-            Usage.Run(log);
+            Usage.Run(log);   // 10초마다 1분 — 이 시험만 1분 남짓 걸린다
             var lines = File.ReadAllLines(log, Encoding.UTF8);
             Assert.Equal(6, Array.FindAll(lines, l => l.Contains("메모리") && l.Contains("CPU") && l.Contains("스레드")).Length);
             Assert.EndsWith("끝", lines[lines.Length - 1]);
