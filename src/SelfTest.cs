@@ -495,7 +495,7 @@ namespace Garrario
             f.PerformLayout();
             Pump(800);
             // 15.6" 모니터를 그대로 분수로 옮긴 크기(숨김 상태라 DPI 비율대로 잰다)
-            f.Size = new Size((int)(1340 * f.DeviceDpi / 96f), (int)(860 * f.DeviceDpi / 96f));
+            f.Size = new Size((int)(1340 * T.D(96) / 96f), (int)(860 * T.D(96) / 96f));
             f.PerformLayout();
             Pump(300);
             f.TestRun("", 0);
