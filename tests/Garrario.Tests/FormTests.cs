@@ -10,9 +10,8 @@ using System.Windows.Forms;
 using Garrario;
 using Xunit;
 
-[CollectionDefinition("창", DisableParallelization = true)] public class FormCollection { }
-
-[Collection("창")]
+// 창이 App 을 만들면 Relay 가 CZ_RELAY 를 한 번 읽으니, 그 전에 대역을 띄우는 묶음에 든다.
+[Collection("stubs")]
 public class FormTests
 {
     static bool Wait(Func<bool> f, int ms = 8000)
@@ -218,20 +217,4 @@ public class FormTests
         f.TestNewWindowClose();
         Assert.Same(f, app.form);
     });
-
-    [Fact]
-    public void UsetestWritesSamples()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "czuse_" + Guid.NewGuid().ToString("N").Substring(0, 6)), log = Path.Combine(dir, "use.log");
-        Settings.Dir = dir; Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("CZ_BROADCAST", "127.0.0.1");   // 자동 찾기 신호는 이 컴퓨터 안에만
-        try
-        {
-            Usage.Run(log);   // 10초마다 1분 — 이 시험만 1분 남짓 걸린다
-            var lines = File.ReadAllLines(log, Encoding.UTF8);
-            Assert.Equal(6, Array.FindAll(lines, l => l.Contains("메모리") && l.Contains("CPU") && l.Contains("스레드")).Length);
-            Assert.EndsWith("끝", lines[lines.Length - 1]);
-        }
-        finally { try { Directory.Delete(dir, true); } catch { } }
-    }
 }

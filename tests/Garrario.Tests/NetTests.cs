@@ -38,7 +38,11 @@ namespace Garrario.Tests
         public void Dispose() { foreach (var p in ps) try { p.Kill(); p.WaitForExit(3000); } catch { } }
     }
 
-    public class NetTests : IClassFixture<Stubs>, IDisposable
+    // 중계·업데이트 대역은 한 벌만 띄워 이 시험과 ModeTests 가 같이 쓴다 (CZ_RELAY 는 프로세스에 하나)
+    [CollectionDefinition("stubs")] public class StubsUser : ICollectionFixture<Stubs> { }
+
+    [Collection("stubs")]
+    public class NetTests : IDisposable
     {
         readonly Stubs fx;
         readonly string tmp = Path.Combine(Path.GetTempPath(), "cznt_" + Guid.NewGuid().ToString("N").Substring(0, 6));
@@ -212,7 +216,8 @@ namespace Garrario.Tests
             b.cfg.pin = "111111";
             byte[] beacon = Encoding.UTF8.GetBytes("{\"id\":\"" + b.cfg.id + "\",\"name\":\"B\",\"port\":" + b.cfg.port + ",\"relayOn\":false,\"count\":0,\"mac\":\"001122334455\"}");
             using (var u = new UdpClient()) u.Send(beacon, beacon.Length, "127.0.0.1", 7978);
-            Assert.True(Wait(() => a.net.All().Exists(p => p.id == b.cfg.id && p.online && p.mac == "001122334455"), 5000));
+            // 알림으로 안 뒤에는 B 에게 직접 물어 MAC 도 B 의 진짜 것으로 바뀔 수 있다
+            Assert.True(Wait(() => a.net.All().Exists(p => p.id == b.cfg.id && p.online && !string.IsNullOrEmpty(p.mac)), 5000));
             Assert.DoesNotContain(a.net.Linked(), p => p.id == b.cfg.id);                // 암호가 다르면 묻지 않음
             b.cfg.pin = "345678";
             Assert.True(Wait(() => a.net.Linked().Exists(p => p.id == b.cfg.id && !p.viaRelay), 8000));
