@@ -1,8 +1,8 @@
 /*
  * Net through the program's own classes: the LAN server (search, file, upload), the relay path with
- * a phone key, two copies pairing and finding each other's files through the relay, Wake, and the
- * updater against the feed stand-in. The stand-ins in stubs/ run as python3 processes on free
- * loopback ports for the whole class.
+ * a phone key, two copies pairing and finding each other's files through the relay, and Wake (the
+ * updater against the feed stand-in runs as --updtest in ModeTests). The stand-ins in stubs/ run as
+ * python3 processes on free loopback ports, one pair for every class of the "stubs" collection.
  */
 using System;
 using System.Collections.Generic;
@@ -230,31 +230,6 @@ namespace Garrario.Tests
             Assert.True(Net.Wake("00:11:22:33:44:55"));
             Assert.False(Net.Wake(null));
             Assert.False(Net.Wake("0011223344"));
-        }
-
-        [Fact]
-        public void UpdaterAppliesGoodPackageRefusesBadHash()
-        {
-            string home = Dir("home");
-            File.WriteAllText(Path.Combine(home, "run.ps1"), "old");
-            Settings.Dir = Dir("upd");
-            Environment.SetEnvironmentVariable("CZ_NOREG", "1");
-            var app = new App { home = home };
-            app.cfg = Settings.Load();
-            Updater.Feed = fx.feed;
-            var up = new Updater(app);
-            up.Check(true);
-            Assert.Equal("9.9.9", up.ready);
-            Assert.Equal("# test launcher 9.9.9", File.ReadAllText(Path.Combine(home, "run.ps1")));
-            Assert.True(File.Exists(Path.Combine(home, "bin", "Garrario.exe")));
-            Assert.Empty(Directory.GetFiles(home, "*.새판", SearchOption.AllDirectories));
-            string mark = Path.Combine(home, "업데이트표시.txt");
-            File.Delete(mark);
-            Updater.Feed = fx.feed.Replace("garrario.json", "bad.json");
-            var up2 = new Updater(app);
-            up2.Check(true);
-            Assert.Null(up2.ready);
-            Assert.False(File.Exists(mark));
         }
     }
 }
