@@ -26,9 +26,10 @@ internal static class Cache {
     }
     if(File.Exists(path))File.Replace(tmp,path,null);else File.Move(tmp,path);
   }
-  /// <summary>Null when the file is not a cache of this version.</summary>
+  /// <summary>Null when the file is not a cache of this version or is cut short.</summary>
   public static Store Load(string path,out List<string> roots){
     roots=null;
+    try{
     using(var fs=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,1<<16))
     using(var r=new BinaryReader(fs)){
       if(fs.Length<24||r.ReadInt32()!=Magic||r.ReadInt32()!=Ver)return null;
@@ -43,6 +44,7 @@ internal static class Cache {
         if(st.par[i]<0)st.roots.Add(i);if((st.fl[i]&2)!=0)st.delCount++;}
       st.used=(int)bytes;st.count=c;roots=rs;return st;
     }
+    }catch(EndOfStreamException){return null;}
   }
   static void Put(Stream fs,Array a,long n){var buf=new byte[1<<20];
     for(long o=0;o<n;o+=buf.Length){int k=(int)Math.Min(buf.Length,n-o);Buffer.BlockCopy(a,(int)o,buf,0,k);fs.Write(buf,0,k);}}

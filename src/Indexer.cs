@@ -364,13 +364,14 @@ internal sealed class Indexer {
     s.version++;
   }
   /// <summary>
-  /// Refreshes an existing entry, taking the event's letter case for its name (a case-only rename
-  /// can arrive as a create and a delete). Otherwise it creates any missing parents and adds the entry, and
-  /// does nothing if the path has already vanished.
+  /// Refreshes an existing entry. Otherwise it creates any missing parents and adds the entry, and
+  /// does nothing if the path has already vanished. Off Windows, where a case-only rename arrives
+  /// as a create and a delete, an existing entry takes the event's letter case, and a delete event
+  /// (in Apply) marks only an entry of exactly its name.
   /// </summary>
   private void Upsert(Store s,string path)
   {
-    int i=Resolve(s,path);if(i>=0){if(Store.Name(s.Snapshot(),i)!=Path.GetFileName(path))s.Rename(i,Path.GetFileName(path));Refresh(s,i,path);return;}
+    int i=Resolve(s,path);if(i>=0){if(Path.DirectorySeparatorChar!='\\'&&Store.Name(s.Snapshot(),i)!=Path.GetFileName(path))s.Rename(i,Path.GetFileName(path));Refresh(s,i,path);return;}
     Nat.FIND_DATA fd;if(!Nat.Stat(path,out fd))return;
     var parDir=Path.GetDirectoryName(path.TrimEnd('\\'));
     if(string.IsNullOrEmpty(parDir))return;
@@ -385,7 +386,7 @@ internal sealed class Indexer {
       case 1:
         if(x==null||!x.SkipEvent(e.path))Upsert(s,e.path);
         break;
-      case 2:{int i=Resolve(s,e.path);if(i>=0&&s.par[i]>=0&&Store.Name(s.Snapshot(),i)==Path.GetFileName(e.path))s.MarkDeleted(i);break;}
+      case 2:{int i=Resolve(s,e.path);if(i>=0&&s.par[i]>=0&&(Path.DirectorySeparatorChar=='\\'||Store.Name(s.Snapshot(),i)==Path.GetFileName(e.path)))s.MarkDeleted(i);break;}
       case 3:{int i=Resolve(s,e.path);if(i>=0&&(s.fl[i]&1)==0)Refresh(s,i,e.path);break;}
       case 4:
       {
