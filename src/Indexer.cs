@@ -296,8 +296,8 @@ internal sealed class Indexer {
     foreach(int r in s.roots)if((s.fl[r]&2)==0){
       string rp=Encoding.UTF8.GetString(s.nb,s.off[r],s.len[r]).TrimEnd('\\');
       if(path.Length==rp.Length&&string.Equals(path,rp,StringComparison.OrdinalIgnoreCase)){return r;}
-      // Requiring a backslash right after the prefix keeps root "D:\Data" from matching
-      // "D:\Database".
+      // Requiring a backslash (or the platform separator) right after the prefix keeps root
+      // "D:\Data" from matching "D:\Database".
       if(path.Length>rp.Length&&(path[rp.Length]=='\\'||path[rp.Length]==Path.DirectorySeparatorChar)
         &&path.StartsWith(rp,StringComparison.OrdinalIgnoreCase)){cur=r;rest=path.Substring(rp.Length+1);break;}}
     if(cur<0)return-1;
