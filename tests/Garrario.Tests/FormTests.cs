@@ -127,7 +127,7 @@ public class FormTests
         f.TestPaste();   // 같은 이름이 있으면 새 이름으로
         Assert.True(File.Exists(P(root, "받는폴더\\견적서_가 (2).txt")), f.TestStatus());
 
-        f.TestRun("견적서_나", 0); Assert.True(Wait(() => f.TestRows() == 1));
+        f.TestRun("견적서_나", 0); Assert.True(Wait(() => f.TestRows() == 1 && f.TestRow(0).name == "견적서_나.txt"));   // 앞 검색도 한 줄이라 이름까지
         f.TestCopy(true);
         Assert.Equal(2, Effect());
         f.TestRun("받는폴더", 1); Assert.True(Wait(() => f.TestRows() == 1 && f.TestRow(0).isDir));
