@@ -331,7 +331,7 @@ namespace Garrario {
             var d = RowAt(i) ?? new RowData { name = "" };
             var it = new ListViewItem(d.name);
             it.SubItems.Add(d.remote != null ? d.dev + " · " + d.dir : d.dir);
-            it.SubItems.Add(d.size < 0 ? "" : T.Size(d.size));
+            it.SubItems.Add(T.Size(d.size));
             it.SubItems.Add(T.When(d.time));
             return it;
         }
@@ -614,7 +614,7 @@ namespace Garrario {
             for (int i = 0; i < RowCount; i++) {
                 var d = RowAt(i);
                 sb.Append(q(d.name)).Append(',').Append(q(d.dir)).Append(',').Append(d.size < 0 ? "" : d.size.ToString()).Append(',')
-                  .Append(q(d.time > 0 ? DateTimeOffset.FromUnixTimeSeconds(d.time).LocalDateTime.ToString("yyyy-MM-dd HH:mm") : "")).Append(',')
+                  .Append(q(T.When(d.time))).Append(',')
                   .Append(q(d.remote != null ? d.dev : "")).Append("\r\n");
             }
             try { File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true)); status.Text = RowCount + "줄을 " + path + " 에 저장했어요"; }
