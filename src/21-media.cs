@@ -133,7 +133,7 @@ namespace Garrario {
             // gives 15000 ms for reading. The whole body is buffered in memory, and any network or
             // HTTP error reaches the caller as an exception.
             rq.Proxy = null; rq.Timeout = timeout; rq.ReadWriteTimeout = timeout * 3;
-            rq.Headers["X-CZ-Key"] = App.I.cfg.pin;
+            Peer w = App.I.net.Linked().Find(p => url.StartsWith(p.Base + "/")); if (w != null) w.Auth(rq, App.I); else rq.Headers["X-CZ-Key"] = App.I.cfg.pin;
             using (var rs = rq.GetResponse()) using (var st = rs.GetResponseStream()) {
                 var ms = new MemoryStream(); st.CopyTo(ms); return ms.ToArray();
             }

@@ -204,7 +204,7 @@ internal sealed class Indexer {
         // A watcher error asks for a rescan at most once every 15 minutes.
         if((DateTime.Now-lastOverflowScan).TotalMinutes>15){lastOverflowScan=DateTime.Now;rescanWanted=true;}};
       w.EnableRaisingEvents=true;watchers.Add(w);watchMap[root.TrimEnd('\\')]=w;
-    }catch(Exception e){log("감시 시작 실패 "+root+": "+e.Message);}
+    }catch(Exception e){log("감시 시작 실패 "+root+": "+e.Message);watchMap[root.TrimEnd('\\')]=null;}
   }
   class Ev{public int kind;public string path,path2;}
   /// <summary>
@@ -294,7 +294,7 @@ internal sealed class Indexer {
     path=path.TrimEnd('\\');
     int cur=-1;string rest=null;
     foreach(int r in s.roots)if((s.fl[r]&2)==0){
-      string rp=Encoding.UTF8.GetString(s.nb,s.off[r],s.len[r]).TrimEnd('\\');
+      string rp=Encoding.UTF8.GetString(s.nb,s.off[r],s.len[r]).TrimEnd('\\',Path.DirectorySeparatorChar);
       if(path.Length==rp.Length&&string.Equals(path,rp,StringComparison.OrdinalIgnoreCase)){return r;}
       // Requiring a backslash (or the platform separator) right after the prefix keeps root
       // "D:\Data" from matching "D:\Database".

@@ -69,8 +69,8 @@ namespace Garrario
 
         public string Full
         {
-            // Adds a backslash between p and n only when p does not already end with one.
-            get { return p.EndsWith("\\") ? p + n : p + "\\" + n; }
+            // Adds a backslash between p and n only when p does not already end with one (or with '/').
+            get { return p.EndsWith("\\") || p.EndsWith("/") ? p + n : p + "\\" + n; }
         }
 
         public Dictionary<string, object> ToJson()

@@ -130,12 +130,13 @@ internal sealed class Store {
     return x>2?Encoding.UTF8.GetString(s.nb,o+l+2,x-2):Encoding.UTF8.GetString(s.nb,o,l);
   }
   public static string DirOf(Snap s,int i)=>s.par[i]>=0?FullPath(s,s.par[i]):"";
-  /// <summary>Root path, then each name down to i, joined by single backslashes on every platform.</summary>
+  /// <summary>Root path, then each name down to i, joined by single backslashes on every platform
+  /// (none after a root that already ends in the platform separator, such as "/").</summary>
   public static string FullPath(Snap s,int i){
     var chain=new List<int>();
     for(int k=i;k>=0;k=s.par[k]){chain.Add(k);if(s.par[k]>=k){D("부모가 뒤에 있음 "+k);break;}}
     var sb=new StringBuilder();
-    for(int k=chain.Count-1;k>=0;k--){if(sb.Length>0&&sb[sb.Length-1]!='\\')sb.Append('\\');sb.Append(Name(s,chain[k]));}
+    for(int k=chain.Count-1;k>=0;k--){if(sb.Length>0&&sb[sb.Length-1]!='\\'&&sb[sb.Length-1]!=System.IO.Path.DirectorySeparatorChar)sb.Append('\\');sb.Append(Name(s,chain[k]));}
     return sb.ToString();
   }
 }

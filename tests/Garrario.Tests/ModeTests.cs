@@ -6,6 +6,7 @@
  * pictures, samples or answers.
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -14,6 +15,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 using Xunit;
 
 namespace Garrario.Tests
@@ -79,28 +81,42 @@ namespace Garrario.Tests
         [Fact]
         public void Serve()
         {
-            // 미리 둔 설정 파일의 포트·암호로 켜져서 검색에 답해야 한다
+            // 미리 둔 설정 파일의 포트·암호·내용 폴더로 켜져서 검색에 답하고, 검색이 준 경로의 파일을 내주고,
+            // 내용 폴더의 글을 찾아야 한다. 감시할 수 없는 "/" 는 한 번만 훑는다 (드라이브 더함 없음).
             int port; { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
+            string docs = Path.Combine(tmp, "docs"); Directory.CreateDirectory(docs);
+            File.WriteAllText(Path.Combine(docs, "메모.txt"), "코끼리 예산");
             Directory.CreateDirectory(Path.Combine(tmp, "data"));
-            File.WriteAllText(Path.Combine(tmp, "data", "settings.json"), "{\"port\":" + port + ",\"pin\":\"246810\",\"web\":true,\"publicBlock\":false}");
-            string body = null;
+            File.WriteAllText(Path.Combine(tmp, "data", "settings.json"), "{\"port\":" + port + ",\"pin\":\"246810\",\"web\":true,\"publicBlock\":false,\"contentDirs\":["
+                + new JavaScriptSerializer().Serialize(docs) + "]}");
+            string api = "http://127.0.0.1:" + port + "/api/", body = null, file = null;
+            Func<string, string> get = u =>
+            {
+                try
+                {
+                    var rq = (HttpWebRequest)WebRequest.Create(api + u);
+                    rq.Proxy = null; rq.Headers["X-CZ-Key"] = "246810";
+                    using (var r = rq.GetResponse()) using (var sr = new StreamReader(r.GetResponseStream())) return sr.ReadToEnd();
+                }
+                catch { return null; }
+            };
             using (var p = Start("--serve 25"))
             {
                 var sw = Stopwatch.StartNew();
-                while (body == null && sw.Elapsed.TotalSeconds < 24)
+                while ((body == null || file == null) && sw.Elapsed.TotalSeconds < 24)
                 {
-                    try
-                    {
-                        var rq = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + "/api/search?q=Garrario&all=0");
-                        rq.Proxy = null; rq.Headers["X-CZ-Key"] = "246810";
-                        using (var r = rq.GetResponse()) using (var sr = new StreamReader(r.GetResponseStream())) { string b = sr.ReadToEnd(); if (b.Contains("Garrario.exe")) body = b; }
-                    }
-                    catch { }
+                    string b = get("search?q=Garrario&all=0"), c = get("search?all=0&c=1&q=" + Uri.EscapeDataString("코끼리"));
+                    if (b != null && b.Contains("Garrario.exe")) body = b;
+                    var it = c == null ? null : ((ArrayList)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(c)["items"])
+                        .Cast<Dictionary<string, object>>().Select(Item.FromJson).FirstOrDefault(x => x.n == "메모.txt");
+                    if (it != null) file = get("file?p=" + Uri.EscapeDataString(it.Full));
                     Thread.Sleep(500);
                 }
                 Assert.True(p.WaitForExit(60000));
             }
             Assert.NotNull(body);
+            Assert.Equal("코끼리 예산", file);
+            Assert.DoesNotContain("드라이브 더함", File.ReadAllText(Path.Combine(tmp, "data", "log.txt")));
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 /*
  * Net through the program's own classes: the LAN server (search, file, upload), the relay path with
- * a phone key, two copies pairing and finding each other's files through the relay, and Wake (the
+ * a phone key, two copies pairing, finding and fetching each other's files through the relay, and Wake (the
  * updater against the feed stand-in runs as --updtest in ModeTests). The stand-ins in stubs/ run as
  * python3 processes on free loopback ports, one pair for every class of the "stubs" collection.
  */
@@ -202,6 +202,11 @@ namespace Garrario.Tests
             Assert.Contains(rs, r => r.error == null && r.items.Exists(it => it.n == "노트북에만있는파일.txt"));
             string got = a.net.Download(new Item { n = "노트북에만있는파일.txt", p = rootB, dv = b.cfg.id }, Path.Combine(tmp, "dl"), null);
             Assert.Equal("B", File.ReadAllText(got));
+            // 중계로 짝지은 기기의 사진도 그 기기의 열쇠로 받는다 (미리보기·크게 보기)
+            byte[] pic = { 0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9 };
+            File.WriteAllBytes(Path.Combine(rootB, "사진.jpg"), pic);
+            App.I = a;
+            Assert.Equal(pic, Media.Fetch(Media.PeerUrl(new Item { n = "사진.jpg", p = rootB, dv = b.cfg.id }, "/api/file"), 15000));
             Assert.Null(a.net.Download(new Item { n = "x", p = rootB, dv = "없는기기" }, Path.Combine(tmp, "dl"), null));
             a.net.Unpair(b.cfg.id);
             Assert.DoesNotContain(a.net.Linked(), p => p.id == b.cfg.id);
