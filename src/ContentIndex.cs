@@ -131,10 +131,10 @@ namespace Garrario {
             // The diff runs under lk but extraction runs outside it, so Lookup is not held up by
             // slow reads.
             left = todo.Count; failed = 0;
-            int done = 0; DateTime last = DateTime.Now;
+            int done = 0; DateTime last = DateTime.Now; bool over = false;
             foreach (string p in todo) {
                 if (!app.cfg.contentOn) break;
-                if (Interlocked.Read(ref bytes) > Budget) { status = "문서가 너무 많아 일부만 읽었어요 (" + Count.ToString("N0") + "개)"; break; }
+                if (Interlocked.Read(ref bytes) > Budget) { status = "문서가 너무 많아 일부만 읽었어요 (" + Count.ToString("N0") + "개)"; over = true; break; }
                 status = "문서 내용 읽는 중… " + done.ToString("N0") + " / " + todo.Count.ToString("N0") + "  (읽은 문서 " + Count.ToString("N0") + "개)";
                 // A failed extraction still stores an empty entry with the current time and size,
                 // so the file is not retried until it changes; failed counts these.
@@ -155,7 +155,7 @@ namespace Garrario {
             // Saves when anything was read or when no saved file exists yet.
             if (todo.Count > 0 || !File.Exists(file)) Save();
             left = 0;
-            status = "문서 " + Count.ToString("N0") + "개 내용까지 찾을 수 있어요" + (failed > 0 ? " (못 읽은 문서 " + failed + "개 — 암호·깨진 파일 등)" : "") + (rootIdx.Count == 0 ? " · 고른 폴더를 찾지 못했어요" : "");
+            if (!over) status = "문서 " + Count.ToString("N0") + "개 내용까지 찾을 수 있어요" + (failed > 0 ? " (못 읽은 문서 " + failed + "개 — 암호·깨진 파일 등)" : "") + (rootIdx.Count == 0 ? " · 고른 폴더를 찾지 못했어요" : "");
             if (todo.Count > 0) app.Log("내용 읽기: " + todo.Count + "개, " + sw.Elapsed.TotalSeconds.ToString("0") + "초, 전체 " + Count);
         }
         void Save() {

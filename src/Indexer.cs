@@ -184,7 +184,8 @@ internal sealed class Indexer {
       // dirty for saving, and Changed fires on the timer thread.
       if(!ReferenceEquals(st,lastStore)||st.version!=lastVer){lastStore=st;lastVer=st.version;dirty=true;var h=Changed; if(h!=null)h();}
       if(dirty&&!scanning&&(DateTime.Now-lastSave).TotalMinutes>10)SaveNow(null);
-      if(rescanWanted&&!scanning&&!driveBusy){rescanWanted=false;new Thread(delegate(){try{Rescan(Roots(),false);}catch(Exception e){log("다시 훑기 실패: "+e.Message);}}){IsBackground=true}.Start();}
+      // A requested rescan waits for the first one, which Boot starts after its delay.
+      if(rescanWanted&&!scanning&&!driveBusy&&lastScanDone!=default(DateTime)){rescanWanted=false;new Thread(delegate(){try{Rescan(Roots(),false);}catch(Exception e){log("다시 훑기 실패: "+e.Message);}}){IsBackground=true}.Start();}
       // Drive checks and compaction run every 4 seconds. Both return early while a scan or a drive
       // change is in progress.
       if((DateTime.Now-lastDriveCheck).TotalSeconds>=4){lastDriveCheck=DateTime.Now;CheckDrives();MaybeCompact();}
@@ -219,7 +220,7 @@ internal sealed class Indexer {
     var x=ex; if(x!=null&&(x.SkipEvent(path))){ if(path2==null||x.SkipEvent(path2))return; }
     // Events inside the cache folder are ignored, so saving the cache does not feed back into the
     // index.
-    if(path.StartsWith(Path.GetDirectoryName(cachePath),StringComparison.OrdinalIgnoreCase))return;
+    if(path.StartsWith(Path.GetDirectoryName(cachePath)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))return;
     var e=new Ev();e.kind=kind;e.path=path;e.path2=path2;
     // Past 200,000 queued events, the backlog is thrown away and a full rescan is requested
     // instead.
@@ -411,10 +412,11 @@ internal sealed class Indexer {
     }
   }
   /// <summary>
-  /// Disables the watchers and asks the running scan to cancel.
+  /// Disables the watchers and the timer and asks the running scan to cancel.
   /// </summary>
   public void Stop()
   {
+    var t=tick;if(t!=null)t.Dispose();
     foreach(var w in watchers){try{w.EnableRaisingEvents=false;w.Dispose();}catch{}}
     var c=curScan;if(c!=null)c.cancel=true;
   }

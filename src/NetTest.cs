@@ -78,7 +78,8 @@ namespace Garrario {
             if (body != null) {
                 // Content-Length has to be set before the request stream is opened and written.
                 r.ContentLength = body.Length;
-                using (Stream s = r.GetRequestStream()) s.Write(body, 0, body.Length);
+                try { using (Stream s = r.GetRequestStream()) s.Write(body, 0, body.Length); }
+                catch (WebException) { return new Resp { code = -1 }; }
             }
             using (HttpWebResponse res = OpenOrError(r)) {
                 // Null means no HTTP response came back at all, such as a timeout or refused

@@ -321,12 +321,12 @@ namespace Garrario
                     if (keep)
                     {
                         // 예열본은 여럿을 한 번에 품지 않는다. 마지막 것만 붙잡는다(readme "한 번에 하나").
-                        object prev = null;
-                        // The table holds one object per CLSID: an earlier one for the same CLSID
-                        // is released after the new one takes its place.
-                        if (warm.TryGetValue(cls, out prev)) warm.Remove(cls);
+                        // Whatever the table held before, of any CLSID, is released after the new
+                        // one takes its place.
+                        List<object> prev = new List<object>(warm.Values);
+                        warm.Clear();
                         warm[cls] = oldHandler;
-                        if (prev != null) { try { Marshal.FinalReleaseComObject(prev); } catch { } }
+                        foreach (object o in prev) { try { Marshal.FinalReleaseComObject(o); } catch { } }
                         StartWarmTimer();
                         Tr("붙잡아 둠");
                         return;

@@ -142,7 +142,7 @@ namespace Garrario {
             StopVideo(); Unhost(); DropSheet();
             // Bumping token makes any pending background result for the old row ignore itself.
             cur = null; token++;
-            txt.Visible = false; txt.Text = "";
+            txt.Visible = false; textShown = false; txt.Text = "";
             realLink.Visible = false;
             canvas.playBadge = false;
             canvas.SetImage(null, false);

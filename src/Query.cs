@@ -250,9 +250,9 @@ namespace Garrario
                     case "아까": case "방금": from = now.AddDays(-1); to = now.AddDays(1); break;
                     default:
                         // DateRange handles the fixed words (오늘, 어제, 이번주 and so on) and
-                        // number-plus-unit spans; only words it rejects reach the 년 and 월
-                        // patterns.
-                        if (!DateRange(t, out from, out to))
+                        // number-plus-unit spans; a four-digit year and the words it rejects
+                        // reach the 년 and 월 patterns.
+                        if (Regex.IsMatch(t, @"^\d{4}년$") || !DateRange(t, out from, out to))
                         {
                             Match y = Regex.Match(t, @"^(\d{4})년$");
                             if (y.Success) { int yr = int.Parse(y.Groups[1].Value); if (yr < 1980 || yr > 2100) return false; from = new DateTime(yr, 1, 1); to = from.AddYears(1); }
@@ -265,11 +265,11 @@ namespace Garrario
                         }
                         break;
                 }
+                // Subtracting 1 makes the half-open end inclusive. lo is raised to 1 because 0 means
+                // "no bound". A start before 1601 throws here and the word stays a name word.
+                lo = U(from); hi = U(to) - 1; if (lo == 0) lo = 1;
             }
             catch { return false; }
-            // Subtracting 1 makes the half-open end inclusive. lo is raised to 1 because 0 means
-            // "no bound".
-            lo = U(from); hi = U(to) - 1; if (lo == 0) lo = 1;
             return true;
         }
 
@@ -432,8 +432,8 @@ namespace Garrario
                 else if (lc == "recent:" || lc == "최근연:" || lc == "최근:") { q.recentOnly = true; fk.Append(lc).Append('|'); }
                 else
                 {
-                    // 틀 없는 검색만 — 빼기나 | · * · \ · : 를 썼으면 건드리지 않는다
-                    if (!Search.Classic && !neg && tl.IndexOf('|') < 0 && tl.IndexOf('*') < 0 && tl.IndexOf('\\') < 0 && tl.IndexOf(':') < 0)
+                    // 틀 없는 검색만 — 빼기나 | · * · ? · \ · : 를 썼으면 건드리지 않는다
+                    if (!Search.Classic && !neg && tl.IndexOf('|') < 0 && tl.IndexOf('*') < 0 && tl.IndexOf('?') < 0 && tl.IndexOf('\\') < 0 && tl.IndexOf(':') < 0)
                     {
                         // Filler words are dropped only when other tokens exist; a lone "파일" is
                         // still searched as a name.

@@ -178,7 +178,7 @@ namespace Garrario
                         if (resp.StatusCode == HttpStatusCode.OK)
                             using (var rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) body = rd.ReadToEnd();
                     }
-                    lastOk = DateTime.Now; status = "바깥 연결됨"; backoff = 1000;
+                    lastOk = DateTime.Now; if (on && g == gen) status = "바깥 연결됨"; backoff = 1000;
                     // The generation is checked again after the blocking call, so a job that
                     // arrives just after Stop is dropped instead of served.
                     if (body == null || !on || g != gen) continue;
@@ -208,9 +208,9 @@ namespace Garrario
         {
             // Jobs arrive as JSON with the keys rid, method, path, query, headers, ip and base.
             // Inside the try, a missing key throws and the job is only logged.
-            string rid = Convert.ToString(job["rid"]);
             try
             {
+                string rid = Convert.ToString(job["rid"]);
                 var r = new Net.Req { remote = true };
                 r.method = Convert.ToString(job["method"]).ToUpperInvariant();
                 string path = Convert.ToString(job["path"]);

@@ -725,7 +725,7 @@ namespace Garrario
         private static int HttpCode(string url, string key)
         {
             try { using (HttpWebResponse r = (HttpWebResponse)Req(url, key).GetResponse()) return (int)r.StatusCode; }
-            catch (WebException ex) { HttpWebResponse h = ex.Response as HttpWebResponse; return h == null ? -1 : (int)h.StatusCode; }
+            catch (WebException ex) { using (HttpWebResponse h = ex.Response as HttpWebResponse) return h == null ? -1 : (int)h.StatusCode; }
         }
         /// <summary>
         /// Any failure becomes text starting with ERR, so a Contains check fails instead of

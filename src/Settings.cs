@@ -112,7 +112,10 @@ namespace Garrario {
                     s.excludes.AddRange(DefaultExcludes);
                     s.contentDirs.AddRange(DefaultContentDirs());
                 }
-            } catch { s.excludes.Clear(); s.excludes.AddRange(DefaultExcludes); }
+            } catch { s.excludes.Clear(); s.excludes.AddRange(DefaultExcludes);
+                // A file that cannot be read is kept as settings.json.bad, so the Save that follows
+                // does not lose what it held.
+                try { File.Copy(FilePath, FilePath + ".bad", true); } catch { } }
             // Adds defaults only when no settings file exists, so a saved empty list stays empty.
             if (s.contentDirs.Count == 0 && !File.Exists(FilePath)) s.contentDirs.AddRange(DefaultContentDirs());
             bool fresh = false;
@@ -144,8 +147,9 @@ namespace Garrario {
         /// </summary>
         static string DefaultName() {
             try {
-                var ss = new ManagementObjectSearcher("select ChassisTypes from Win32_SystemEnclosure");
-                foreach (ManagementObject mo in ss.Get())
+                using (var ss = new ManagementObjectSearcher("select ChassisTypes from Win32_SystemEnclosure"))
+                using (var all = ss.Get())
+                foreach (ManagementObject mo in all)
                     foreach (ushort t in (ushort[])mo["ChassisTypes"])
                         if (t == 8 || t == 9 || t == 10 || t == 14 || t == 30 || t == 31 || t == 32)
                             return "노트북 (" + Environment.MachineName + ")";

@@ -19,8 +19,9 @@ namespace Garrario {
         public static void Run(string logPath) {
             StringBuilder L = new StringBuilder();
             // Stamps each line with the time and rewrites the whole log, ignoring write errors, so
-            // a usable log exists even if the run is cut short.
-            Action<string> w = delegate(string s) { L.AppendLine(DateTime.Now.ToString("HH:mm:ss ") + s); try { File.WriteAllText(logPath, L.ToString(), Encoding.UTF8); } catch {} };
+            // a usable log exists even if the run is cut short. The indexer, the worker and the
+            // sampler write from their own threads, one at a time.
+            Action<string> w = delegate(string s) { lock (L) { L.AppendLine(DateTime.Now.ToString("HH:mm:ss ") + s); try { File.WriteAllText(logPath, L.ToString(), Encoding.UTF8); } catch {} } };
             long peakMB = 0; double peakMS = 0; int missed = 0;
             int minutes = 15;
             // If CZ_SOAKMIN is set but isn't a number, TryParse leaves minutes at 0 and sampling
@@ -43,6 +44,8 @@ namespace Garrario {
             Stopwatch warm = Stopwatch.StartNew();
             // Waits up to 5 minutes for the first scan to finish, checking twice a second.
             while (!idx.ready || idx.scanning || idx.store == null) { if (warm.Elapsed.TotalMinutes >= 5) break; Thread.Sleep(500); }
+            // With no list at all there is nothing to sample; the empty test folder goes at once.
+            if (idx.store == null) { w("색인 준비 안 됨 " + warm.Elapsed.TotalSeconds.ToString("0") + "초"); idx.Stop(); Directory.Delete(churn, true); return; }
             w("색인 준비 " + warm.Elapsed.TotalSeconds.ToString("0") + "초, " + idx.store.count.ToString("N0") + "개");
 
             Process proc = Process.GetCurrentProcess();

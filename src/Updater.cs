@@ -85,7 +85,7 @@ namespace Garrario {
         /// </summary>
         public void Check(bool manual) { Check(manual, app.cfg.autoUpdate ? true : manual); }
         public void Check(bool manual, bool apply) {
-            if (busy) return; busy = true;
+            lock (this) { if (busy) return; busy = true; }
             try {
                 status = "새 판 확인 중…";
                 var js = new JavaScriptSerializer();

@@ -81,7 +81,7 @@ namespace Garrario {
  idx=((i%count)+count)%count;
  RowData d=get(idx); this.cur=d;
  int my=++token;
- fullBitmap=false; canvas.noUpscale=false;
+ fullBitmap=false; canvas.noUpscale=false; extra="";
  StopVideo();
  // The host and the text box are reused and only hidden, while the sheet is disposed because a new
  // one is built for each file.

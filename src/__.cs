@@ -279,10 +279,11 @@ namespace Garrario {
         /// </summary>
         public void Reset(int n) { count = n; sel.Clear(); focus = -1; anchor = -1; scrollY = 0; UpdateScroll(); Invalidate(); }
         public void SetCount(int n) {
-            // Drops selected indexes past the new end and pulls focus back inside; with n = 0
-            // focus becomes -1.
+            // Drops selected indexes past the new end and pulls focus and anchor back inside;
+            // with n = 0 both become -1.
             count = n; sel.RemoveWhere(delegate(int x) { return x >= n; });
             if (focus >= n) focus = n - 1;
+            if (anchor >= n) anchor = n - 1;
             UpdateScroll(); Invalidate();
         }
         public void SetCell(int px) {

@@ -216,5 +216,9 @@ public class FormTests
         using (var v = f.TestViewer()) Assert.NotNull(v);
         f.TestNewWindowClose();
         Assert.Same(f, app.form);
+        // 목록이 줄어든 뒤 Shift 로 고르는 범위는 남은 칸 안에서만
+        var g = new ThumbGrid(); g.Reset(10); g.Select(8); g.SetCount(3);
+        typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(g, new object[] { new KeyEventArgs(Keys.Shift | Keys.Home) });
+        Assert.Equal(new[] { 0, 1, 2 }, g.sel);
     });
 }

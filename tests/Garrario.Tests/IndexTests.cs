@@ -1,5 +1,5 @@
 /*
- * 색인 핵심 시험. 임시 폴더를 Scanner 로 훑어 Search 로 찾고(한글 일부·초성·별표·확장자, 빼기,
+ * 색인 핵심 시험. 임시 폴더를 Scanner 로 훑어 Search 로 찾고(한글 일부·초성·별표·물음표·확장자·해, 빼기,
  * AppData 뒤로, 빈 검색 = 최근 파일), 실시간 Indexer 가 만들기·이름 바꾸기·바꾸기·지우기를 몇 초 안에
  * 반영하는지, 저장·불러오기와 정리·드라이브 붙이기 뒤에도 결과가 같은지 본다. 끝으로 그 밑의 규칙
  * (Excludes, FolderStats·Dupes, Propagate, Indexer.Find 의 경로 찾기)을 묶어 본다.
@@ -66,6 +66,10 @@ public class IndexTests : IDisposable
         Assert.Equal(new[] { "보고서_최종.hwp", "보고서_캐시.tmp" }, Find(st, "보고서"));
         Assert.Equal(2, Find(st, "ㅂㄱㅅ").Count);
         Assert.Equal(new[] { "Report Final.PDF" }, Find(st, "*.pdf"));
+        Assert.Equal(new[] { "사진1.jpg" }, Find(st, "사진?.jpg"));
+        // 네 자리 해는 그해, 1601년 전으로 가는 말은 이름 낱말
+        Assert.Contains("사진1.jpg", Find(st, DateTime.Now.Year + "년"));
+        Assert.Empty(Find(st, "500년"));
         Assert.Equal(new[] { "보고서_최종.hwp" }, Find(st, "ext:hwp"));
         Assert.Equal(new[] { "main.cs" }, Find(st, "코드\\main"));
         Assert.Empty(Find(st, "index.js"));
@@ -129,6 +133,17 @@ public class IndexTests : IDisposable
         foreach (string q in new[] { "보고서", "ㅂㄱㅅ", "main", "한글nfd" }) Assert.Equal(Find(st, q), Find(ld, q));
         Assert.True(File.Exists(Store.FullPath(ld.Snapshot(), Idx(ld, "한글nfd"))));
         Assert.False(File.Exists(f + ".tmp"));
+        // 저장된 목록으로 켜서 기다리는 동안 들어온 다시 훑기 요청은 그 기다림 뒤 첫 훑기를 앞지르지 않는다.
+        var ix = new Indexer(f) { bootDelaySec = 3, rootsFn = () => new List<string> { root } };
+        ix.Start(); ix.RequestRescan();
+        try
+        {
+            Assert.True(Wait(() => ix.ready));
+            Thread.Sleep(1500);
+            Assert.Equal(default(DateTime), ix.lastScanDone);
+            Assert.True(Wait(() => ix.lastScanDone != default(DateTime)));
+        }
+        finally { ix.Stop(); }
         File.WriteAllText(f, "not an index, not an index");
         Assert.Null(Cache.Load(f, out roots));
     }

@@ -3,7 +3,7 @@
  * directly on Windows), in a fresh CZ_DATA folder, with broadcasts kept on this machine. Each test
  * reads the mode's own log: every check passes but the ones that need a Windows host (the .lnk
  * and Recent-folder checks of --uitest, the WMI check of --nettest), or the mode left its
- * pictures, samples or answers.
+ * pictures, samples or answers. One more checks that a settings file that cannot be read is kept.
  */
 using System;
 using System.Collections;
@@ -117,6 +117,17 @@ namespace Garrario.Tests
             Assert.NotNull(body);
             Assert.Equal("코끼리 예산", file);
             Assert.DoesNotContain("드라이브 더함", File.ReadAllText(Path.Combine(tmp, "data", "log.txt")));
+        }
+
+        [Fact]
+        public void UnreadableSettingsFileIsKept()
+        {
+            // 값이 틀린 설정 파일은 새 설정을 저장하기 전에 settings.json.bad 로 남는다.
+            Settings.Dir = Path.Combine(tmp, "data"); Directory.CreateDirectory(Settings.Dir);
+            string f = Path.Combine(Settings.Dir, "settings.json"), text = "{\"id\":\"abcd\",\"port\":\"여덟\",\"firstRunDone\":true}";
+            File.WriteAllText(f, text);
+            Settings.Load().Save();
+            Assert.Equal(text, File.ReadAllText(f + ".bad"));
         }
 
         [Fact]
