@@ -184,7 +184,7 @@ namespace Garrario.Tests
             Assert.Equal(401, Http("GET", remote + "api/info", null, null, jar).code);
             // 끈 뒤에 기다리던 요청이 일을 받아 돌아와도 꺼짐 그대로
             a.cfg.relayOn = false; a.relay.Apply();
-            ThreadPool.QueueUserWorkItem(_ => Http("GET", remote + "api/info"));
+            ThreadPool.QueueUserWorkItem(_ => { try { Http("GET", remote + "api/info"); } catch { } });
             Assert.False(Wait(() => a.relay.status != "꺼짐", 3000), a.relay.status);
         }
 
