@@ -81,6 +81,8 @@ namespace Garrario {
  idx=((i%count)+count)%count;
  RowData d=get(idx); this.cur=d;
  int my=++token;
+ // The info callbacks are posted to the UI thread, so they always run after this reset of extra and
+ // never have it cleared by it.
  fullBitmap=false; canvas.noUpscale=false; extra="";
  StopVideo();
  // The host and the text box are reused and only hidden, while the sheet is disposed because a new
@@ -225,9 +227,6 @@ namespace Garrario {
    try{ BeginInvoke((Action)(()=>{ if(my==token){ extra=info; Status(); } })); }catch{}
   });
  }
- // The callbacks are posted to the UI thread, so they always run after this reset and never have
- // their extra cleared by it.
- extra="";
  }
 
  string extra="";
