@@ -12,7 +12,7 @@ using System.Drawing.Imaging;
 using System.IO;
 
 namespace Garrario {
-    // Icône associée à un fichier (icônes Explorer)
+    // 파일에 딸린 아이콘 (탐색기 아이콘)
     internal static class Icons {
         [System.Runtime.InteropServices.DllImport("shell32.dll", CharSet=System.Runtime.InteropServices.CharSet.Unicode)]
         static extern IntPtr SHGetFileInfo(string path, uint attr, ref SHFILEINFO fi, uint cb, uint flags);
@@ -32,7 +32,7 @@ namespace Garrario {
         public static Bitmap Get(string name, string fullPath, bool dir) { return Get(name, fullPath, dir, false); }
         public static Bitmap Get(string name, string fullPath, bool dir, bool big) {
             string ext = dir ? "<dir>" : Path.GetExtension(name);
-            // Executables, raccourcis et icônes utilisent leur propre icône
+            // 실행 파일, 바로 가기, 아이콘 파일은 저마다 제 아이콘을 쓴다
             bool ownIcon = !dir && fullPath != null && own.Contains(ext);
             // For example, "a.exe" at "C:\x\a.exe" as a large icon gives "L|C:\x\a.exe", and
             // "b.txt" as a small icon gives ".txt".
@@ -42,7 +42,7 @@ namespace Garrario {
             // Beyond 3000 entries the whole cache is emptied instead of trimmed.
             if (cache.Count > 3000) cache.Clear();
             var fi = new SHFILEINFO();
-            uint flags = (uint)(big ? 0x100 : 0x101); // grand ou petit
+            uint flags = (uint)(big ? 0x100 : 0x101); // 큰 것 또는 작은 것
             // An own-icon file that no longer exists falls through to the extension lookup below.
             if (ownIcon && File.Exists(fullPath)) SHGetFileInfo(fullPath, 0, ref fi, (uint)System.Runtime.InteropServices.Marshal.SizeOf(fi), flags);
             else SHGetFileInfo(dir ? "folder" : "x" + ext, dir ? 0x10u : 0x80u, ref fi, (uint)System.Runtime.InteropServices.Marshal.SizeOf(fi), flags | 0x10);

@@ -33,20 +33,20 @@ namespace Garrario {
         /// Splits on single spaces into a case-insensitive set, so ".JPG" and ".jpg" match the same
         /// entry.
         /// </summary>
-        static System.Collections.Generic.HashSet<string> Set(string s) {
-            return new System.Collections.Generic.HashSet<string>(s.Split(' '), StringComparer.OrdinalIgnoreCase);
+        static HashSet<string> Set(string s) {
+            return new HashSet<string>(s.Split(' '), StringComparer.OrdinalIgnoreCase);
         }
-        public static readonly System.Collections.Generic.HashSet<string> Img = Set(".jpg .jpeg .jfif .png .gif .bmp .webp .heic .heif .tif .tiff .ico " +
+        public static readonly HashSet<string> Img = Set(".jpg .jpeg .jfif .png .gif .bmp .webp .heic .heif .tif .tiff .ico " +
             ".avif .psd " + ".raw .cr2 .cr3 .nef .arw .dng .orf .rw2 " + ".svg");
-        public static readonly System.Collections.Generic.HashSet<string> Vid = Set(".mp4 .mkv .avi .mov .wmv .flv .webm .m4v .ts .mts .m2ts " +
+        public static readonly HashSet<string> Vid = Set(".mp4 .mkv .avi .mov .wmv .flv .webm .m4v .ts .mts .m2ts " +
             ".mpg .mpeg .3gp .vob");
-        public static readonly System.Collections.Generic.HashSet<string> Extra = Set(".ai");
-        public static readonly System.Collections.Generic.HashSet<string> Aud = Set(".mp3 .m4a .aac .wav .flac .ogg .opus .wma .mid .midi .aiff .ape");
+        public static readonly HashSet<string> Extra = Set(".ai");
+        public static readonly HashSet<string> Aud = Set(".mp3 .m4a .aac .wav .flac .ogg .opus .wma .mid .midi .aiff .ape");
         /// <summary>
         /// Only these are decoded straight from the file by LoadFull; every other type goes through
         /// the shell preview.
         /// </summary>
-        public static readonly System.Collections.Generic.HashSet<string> Gdi = Set(".jpg .jpeg .jfif .png .gif .bmp .tif .tiff .ico"); // .NET 이 바로 그리는 것
+        public static readonly HashSet<string> Gdi = Set(".jpg .jpeg .jfif .png .gif .bmp .tif .tiff .ico"); // .NET 이 바로 그리는 것
 
         public static bool IsAud(string ext) { return Aud.Contains(ext); }
         public static bool IsImg(string ext) { return Img.Contains(ext); }
@@ -133,17 +133,17 @@ namespace Garrario {
             // gives 15000 ms for reading. The whole body is buffered in memory, and any network or
             // HTTP error reaches the caller as an exception.
             rq.Proxy = null; rq.Timeout = timeout; rq.ReadWriteTimeout = timeout * 3;
-            Peer w = App.I.net.Linked().Find(p => url.StartsWith(p.Base + "/")); if (w != null) w.Auth(rq, App.I); else rq.Headers["X-CZ-Key"] = App.I.cfg.pin;
+            Peer peer = App.I.net.Linked().Find(p => url.StartsWith(p.Base + "/")); if (peer != null) peer.Auth(rq, App.I); else rq.Headers["X-CZ-Key"] = App.I.cfg.pin;
             using (var rs = rq.GetResponse()) using (var st = rs.GetResponseStream()) {
                 var ms = new MemoryStream(); st.CopyTo(ms); return ms.ToArray();
             }
         }
         // 상대 기기에서 이 파일을 받을 주소 — 기기를 모르면 null
         public static string PeerUrl(Item it, string api) {
-            Peer w = App.I.net.Find(it.dv);
+            Peer peer = App.I.net.Find(it.dv);
             // The result is Base + api + "?dv=" + device + "&p=" + full path, with both values
             // escaped so spaces and non-ASCII names survive in the query.
-            return w == null ? null : w.Base + api + "?dv=" + Uri.EscapeDataString(it.dv) + "&p=" + Uri.EscapeDataString(it.Full);
+            return peer == null ? null : peer.Base + api + "?dv=" + Uri.EscapeDataString(it.dv) + "&p=" + Uri.EscapeDataString(it.Full);
         }
 
         // 파일 정보: 사진(찍은 날·카메라), 영상(길이·크기)
@@ -162,7 +162,7 @@ namespace Garrario {
                 if (dir == null) return "";
                 object it = dir.GetType().InvokeMember("ParseName", System.Reflection.BindingFlags.InvokeMethod, null, dir, new object[] { Path.GetFileName(path) });
                 if (it == null) return "";
-                var parts = new System.Collections.Generic.List<string>();
+                var parts = new List<string>();
                 // Video frame size is tried first, with image size used when it is missing; both
                 // must be present and the width positive.
                 object w = Prop(it, "System.Video.FrameWidth") ?? Prop(it, "System.Image.HorizontalSize");
@@ -174,7 +174,7 @@ namespace Garrario {
                     // seconds gives "1시간 2분", 125 seconds "2분 5초" and 45 seconds "45초".
                     TimeSpan ts = TimeSpan.FromTicks(Convert.ToInt64(dur));
                     parts.Add(ts.TotalHours >= 1 ? (int)ts.TotalHours + "시간 " + ts.Minutes + "분"
-                        : ts.Minutes > 0 ? ts.Minutes + "분 " + (int)ts.Seconds + "초" : (int)ts.Seconds + "초");
+                        : ts.Minutes > 0 ? ts.Minutes + "분 " + ts.Seconds + "초" : ts.Seconds + "초");
                 }
                 object fps = Prop(it, "System.Video.FrameRate");
                 // The frame rate is stored times 1000: 29970 becomes 29.97 and prints as "30fps"

@@ -52,7 +52,7 @@ namespace Garrario
         // 미리보기를 만들어 주지 않았으나 응답은 하던 처리기들. 다시 시도하지 않는다.
         private static readonly HashSet<Guid> stuck = new HashSet<Guid>();
 
-        // 처리기별로 작동한 초기화 방법. 0=파일, 1=항목, 2=스트림. (readme "딸린 잔재")
+        // 처리기별로 작동한 초기화 방법. 0=파일, 1=항목, 2=스트림.
         private static readonly Dictionary<Guid, int> goodMethod = new Dictionary<Guid, int>();
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace Garrario
             if (t != null) { try { t(s); } catch { } }
         }
 
-        /// <summary>등록된 보기 방식 처리기만 쓰도록 한다. 기본 보기기는 글 보기로 내린다. (readme "경로의 갈림")</summary>
+        /// <summary>등록된 보기 방식 처리기만 쓰도록 한다. 기본 보기기는 글 보기로 내린다.</summary>
         public static bool HasHandler(string ext) { return Lookup(ext) != Guid.Empty; }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace Garrario
         }
 
         /// <summary>
-        /// 처리기를 놓는다. DLL을 풀어내는 곳(Unload 호출)과 개체 해제(Release)를 따로 부른다(readme "두 단계로 나누어 놓기").
+        /// 처리기를 놓는다. DLL을 풀어내는 곳(Unload 호출)과 개체 해제(Release)를 따로 부른다.
         /// 응답하지 않는 처리기에서 Unload가 보류됐다면 안에서 다시 부르지 않는다.
         /// </summary>
         private void ReleaseHandler(bool guard)
@@ -320,7 +320,7 @@ namespace Garrario
                 {
                     if (keep)
                     {
-                        // 예열본은 여럿을 한 번에 품지 않는다. 마지막 것만 붙잡는다(readme "한 번에 하나").
+                        // 예열본은 여럿을 한 번에 품지 않는다. 마지막 것만 붙잡는다.
                         // Whatever the table held before, of any CLSID, is released after the new
                         // one takes its place.
                         List<object> prev = new List<object>(warm.Values);
@@ -340,7 +340,7 @@ namespace Garrario
             if (guard) Guarded(3000, act); else { try { act(); } catch { } }
         }
 
-        // ---------- 처리기별로 품기 (readme "여러 처리기를 차례대로 만들어 보았고, 결국 처음 처리기 하나만 품기로") ----------
+        // ---------- 처리기별로 품기 ----------
 
         /// <summary>응답하지 않는 처리기를 내려놓는 제한 시간. 넘기면 밀어서 내리고 품는 것을 포기한다.</summary>
         private void Guarded(int ms, Action act)
@@ -377,8 +377,8 @@ namespace Garrario
             }
         }
 
-        // 마지막 미리보기 뒤에 묵혀 둔다. 한때 여럿을 한꺼번에 품었으나(readme "처리기별로 품기") 처리기 하나가 잘못되어 프로세스까지
-        // 무거워지는 일이 있어 마지막 것만 품는 것으로 되돌림(readme "한 번에 하나"). 품지 않으면 프로세스가 가벼운 것은 scan_ms가 한결같아
+        // 마지막 미리보기 뒤에 묵혀 둔다. 한때 여럿을 한꺼번에 품었으나 처리기 하나가 잘못되어 프로세스까지
+        // 무거워지는 일이 있어 마지막 것만 품는 것으로 되돌림. 품지 않으면 프로세스가 가벼운 것은 scan_ms가 한결같아
         // 확인했고, 품지 않은 파일에선 다시 만들 때(180~230ms)만큼 읽기가 늦다. 그때는 글 보기가 대신한다(TextPreview).
         private readonly Dictionary<Guid, object> warm = new Dictionary<Guid, object>();
         /// <summary>

@@ -282,11 +282,11 @@ namespace Garrario {
             // Remote files are downloaded before opening, so the label changes.
             bOpen.Text = d.remote != null && !d.isDir ? "받아서 열기" : "열기";
             canvas.playBadge = false;
-            var e0 = d.Ext;
-            bool doc = !d.isDir && IsDoc(e0);
+            var ext = d.Ext;
+            bool doc = !d.isDir && IsDoc(ext);
             // The placeholder depends on whether the row is a folder, a document, a
             // thumbnail-capable file, or anything else.
-            canvas.empty = d.isDir ? "폴더" : (doc ? "글 읽는 중…" : (Media.CanThumb(e0) ? "불러오는 중…" : "미리보기가 없는 종류예요"));
+            canvas.empty = d.isDir ? "폴더" : (doc ? "글 읽는 중…" : (Media.CanThumb(ext) ? "불러오는 중…" : "미리보기가 없는 종류예요"));
             canvas.SetImage(null, false);
             if (doc) {
                 // The file icon stays on screen while text loads and remains as the fallback.
@@ -295,13 +295,13 @@ namespace Garrario {
                 if (d.remote != null) { canvas.empty = "다른 기기 문서는 ‘받아서 열기’ 로 볼 수 있어요"; return; }
                 // The original-layout link is offered only for non-spreadsheet types with a
                 // handler. The hint is shortened so the link fits, and Lay repositions it.
-                if (!IsExcel(e0) && PreviewHost.HasHandler(e0)) {
+                if (!IsExcel(ext) && PreviewHost.HasHandler(ext)) {
                     realLink.Visible = true;
                     hint.Text = "Enter 열기 · Ctrl+Enter 폴더 · Space 크게";
                     Lay();
                 }
                 // The worker uses copies rather than cur, which may change while it runs.
-                string path = d.full; string ext = e0;
+                string path = d.full;
                 var w = new Thread(() => {
                     byte[] img = null; string text = null; string why = null;
                     try {
@@ -345,7 +345,7 @@ namespace Garrario {
             }
             // Puts the cached thumbnail or an icon on the canvas; a player shown below covers it.
             Refill();
-            if (Media.IsAud(e0) && !wmpBroken && WmpHost.Available) {
+            if (Media.IsAud(ext) && !wmpBroken && WmpHost.Available) {
                 // Remote media plays through a local proxy URL; a null URL skips playback.
                 string path = d.remote != null ? App.I.LocalProxyUrl(d.remote) : d.full;
                 if (path != null) try {
@@ -353,17 +353,17 @@ namespace Garrario {
                         wmp.Visible = true; wmp.BringToFront(); wmp.Play(path, false, true, false, false);
                     } catch { wmpBroken = true; if (wmp != null) wmp.Visible = false; }
             }
-            if (Media.IsVid(e0) && !wmpBroken && WmpHost.Available) {
+            if (Media.IsVid(ext) && !wmpBroken && WmpHost.Available) {
                 string path = d.remote != null ? App.I.LocalProxyUrl(d.remote) : d.full;
                 if (path != null) try {
                         if (wmp == null) { wmp = new WmpHost(); wmp.BeginInit(); wmp.Dock = DockStyle.Fill; media.Controls.Add(wmp); wmp.EndInit(); }
                         wmp.Visible = true; wmp.BringToFront(); wmp.Play(path, true, false, true);
                     } catch { wmpBroken = true; if (wmp != null) wmp.Visible = false; }
-            } else if (Media.IsVid(e0)) canvas.playBadge = true;
+            } else if (Media.IsVid(ext)) canvas.playBadge = true;
             // Extra media info is read only for local files. An empty result is ignored, and a
             // non-empty one is appended only if the row is still current.
             if (d.remote == null && !d.isDir) {
-                if (Media.IsImg(e0) || Media.IsVid(e0) || Media.IsAud(e0)) {
+                if (Media.IsImg(ext) || Media.IsVid(ext) || Media.IsAud(ext)) {
                     string path = d.full;
                     Media.Sta(() => {
                         string more = Media.Info(path);
@@ -380,7 +380,7 @@ namespace Garrario {
         /// </summary>
         void Refill() {
             if (cur == null || cur.isDir || IsDoc(cur.Ext)) return;
-            if (!Media.CanThumb(cur.Ext)) { var ic = Icons.Get(cur.name, cur.remote == null ? cur.full : null, false, true); canvas.SetImage(ic, false); return; }
+            if (!Media.CanThumb(cur.Ext)) { canvas.SetImage(Icons.Get(cur.name, cur.remote == null ? cur.full : null, false, true), false); return; }
             var t = ThumbCache.Get(cur.full, cur.remote, 512);
             if (t != null) {
                 canvas.SetImage(t, false);

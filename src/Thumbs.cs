@@ -102,9 +102,9 @@ namespace Garrario {
                             // Drawing onto a white canvas turns transparent areas white before
                             // JPEG encoding.
                             using (Bitmap flat = new Bitmap(full.Width, full.Height)) {
-                                using (Graphics gg = Graphics.FromImage(flat)) {
-                                    gg.Clear(Color.White);
-                                    gg.DrawImage(full, 0, 0, full.Width, full.Height);
+                                using (Graphics g = Graphics.FromImage(flat)) {
+                                    g.Clear(Color.White);
+                                    g.DrawImage(full, 0, 0, full.Width, full.Height);
                                 }
                                 ImageCodecInfo jpeg = Array.Find(ImageCodecInfo.GetImageEncoders(),
                                     c => c.MimeType == "image/jpeg");

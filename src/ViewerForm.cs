@@ -1,6 +1,6 @@
 /*
  * Shows one row at a time from the get delegate in a full-window viewer, keeping idx wrapped
- * inside count. Load2 resets the previous view and shows a cached thumbnail at once. It then picks
+ * inside count. LoadAt resets the previous view and shows a cached thumbnail at once. It then picks
  * a path for documents, folders or non-previewable types, videos, or pictures. Background work
  * reports back through BeginInvoke and is dropped when token has moved on. Status rebuilds the
  * bottom bar from cur, extra and the canvas zoom, and ProcessCmdKey turns keys into navigation,
@@ -24,7 +24,7 @@ namespace Garrario {
  readonly Panel bar=new Panel();
  readonly Label lt=new Label(), rt=new Label();
  /// <summary>
- /// Load2 increments this on every load; each background job captures the value and ignores its
+ /// LoadAt increments this on every load; each background job captures the value and ignores its
  /// result if the token has changed, so a slow earlier load never overwrites the current row.
  /// </summary>
  int token;
@@ -49,7 +49,7 @@ namespace Garrario {
  StartPosition=FormStartPosition.Manual;
  ShowInTaskbar=true;
  canvas.Dock=DockStyle.Fill; canvas.BackColor=Dark; canvas.dark=true;
- canvas.Changed+=(Action)(()=>Status());
+ canvas.Changed+=()=>Status();
 
  bar.Dock=DockStyle.Bottom; bar.Height=T.D(40); bar.BackColor=Color.FromArgb(28,30,36);
  lt.ForeColor=Color.FromArgb(230,230,235); lt.Font=T.Body; lt.AutoEllipsis=true; lt.TextAlign=ContentAlignment.MiddleLeft; lt.UseMnemonic=false;
@@ -61,7 +61,7 @@ namespace Garrario {
   lt.Bounds=new Rectangle(pad,0,rt.Left-pad*2,bar.Height);};
  Controls.Add(canvas); Controls.Add(bar);
  // The first load waits for Shown, so the window handle exists for the BeginInvoke callbacks.
- Shown+=(sender,e)=>{Load2(idx); canvas.Focus();};
+ Shown+=(sender,e)=>{LoadAt(idx); canvas.Focus();};
  FormClosing+=(sender,e)=>StopVideo();
  }
 
@@ -74,7 +74,7 @@ namespace Garrario {
  PreviewHost docHost;
  TextBox docText;
  ListView docSheet;
- void Load2(int i) {
+ void LoadAt(int i) {
  if(count==0)return;
  // With count 5, i=-1 gives ((-1%5)+5)%5 = 4 and i=5 gives 0, so the arrows cycle through the
  // list.
@@ -230,9 +230,9 @@ namespace Garrario {
  }
 
  string extra="";
- Action<int> nc;
- public event Action<int> OpenReq{add{nc+=value;}remove{nc-=value;}}
- public void TestLoad(){ Load2(idx); }
+ Action<int> openReq;
+ public event Action<int> OpenReq{add{openReq+=value;}remove{openReq-=value;}}
+ public void TestLoad(){ LoadAt(idx); }
 
  void Status() {
  if(cur==null)return;
@@ -248,10 +248,10 @@ namespace Garrario {
  protected override bool ProcessCmdKey(ref Message msg, Keys k) {
  switch(k) {
  case Keys.Escape: case Keys.Space: Close(); return true;
- case Keys.Right: case Keys.Next: Load2(idx+1); return true;
- case Keys.Left: case Keys.Prior: Load2(idx-1); return true;
- case Keys.Home: Load2(0); return true;
- case Keys.End: Load2(count-1); return true;
+ case Keys.Right: case Keys.Next: LoadAt(idx+1); return true;
+ case Keys.Left: case Keys.Prior: LoadAt(idx-1); return true;
+ case Keys.Home: LoadAt(0); return true;
+ case Keys.End: LoadAt(count-1); return true;
  // The factors 1.25 and 0.8 are reciprocal, so one press of + and one of - return to the same
  // zoom.
  case Keys.Add: case Keys.Oemplus: canvas.ZoomAt(1.25f, Center()); return true;
@@ -259,7 +259,7 @@ namespace Garrario {
  case Keys.D0: case Keys.NumPad0: canvas.FitNow(); return true;
  case Keys.D1: case Keys.NumPad1: canvas.Actual(Center()); return true;
  // The key is consumed even when nothing is loaded or no handler is subscribed.
- case Keys.Return: if(cur!=null && nc!=null) nc(idx); return true;}
+ case Keys.Return: if(cur!=null && openReq!=null) openReq(idx); return true;}
  return base.ProcessCmdKey(ref msg, k); }
 
  protected override void Dispose(bool disposing){
