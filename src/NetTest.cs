@@ -346,11 +346,11 @@ namespace Garrario {
                 }
 
                 // 공용 와이파이에 있는지 알아보기
-                bool admit1 = true;
+                bool refreshOk = true;
                 // Only the absence of an exception is asserted; the detected state is just logged.
                 try { PublicNet.Refresh(); }
-                catch (Exception e) { admit1 = false; log.AppendLine("  " + e.Message); }
-                Check(admit1, "공용 네트워크 알아보기 (지금: " + (PublicNet.describe.Length > 0 ? PublicNet.describe : "공용 아님") + ")");
+                catch (Exception e) { refreshOk = false; log.AppendLine("  " + e.Message); }
+                Check(refreshOk, "공용 네트워크 알아보기 (지금: " + (PublicNet.describe.Length > 0 ? PublicNet.describe : "공용 아님") + ")");
 
                 // 깨우기 신호: 받는 쪽은 같은 컴퓨터라 보이지 않을 수 있으므로 보낸 것만 확인합니다
                 Check(Net.Wake("001122334455"), "깨우기 신호 보내기");

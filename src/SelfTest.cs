@@ -77,8 +77,7 @@ namespace Garrario
             Snap s = st.Snapshot();
             Result r = Search.Run(s, Query.Parse(text, type, 0, true), () => false, null);
             var names = Names(s, r);
-            bool one = name == null || names.Contains(name);
-            return one && (expectCount < 0 || names.Count == expectCount);
+            return (name == null || names.Contains(name)) && (expectCount < 0 || names.Count == expectCount);
         }
         /// <summary>
         /// Polls f every 100 ms until it is true or ms has elapsed, then calls it once more. A
@@ -128,7 +127,7 @@ namespace Garrario
                 Store store = new Store(1024, 65536);
                 Scanner sc = new Scanner(store, new Excludes(Settings.DefaultExcludes));
                 // AddRoot returns an id that Run receives paired with the same root path; the last
-                // argument to Run varies across this file (4, 2, 1, 12).
+                // argument to Run is the number of scanning threads.
                 int did = sc.AddRoot(root);
                 sc.Run(new List<KeyValuePair<int, string>> { new KeyValuePair<int, string>(did, root) }, 4);
                 // Only a lower bound is checked; the exact count depends on which folders and
@@ -164,19 +163,18 @@ namespace Garrario
                 // File.Exists is true only when the path rebuilt from the index points at the real
                 // file written under the decomposed name.
                 Check(rn != null && rn.count == 1 && File.Exists(Store.FullPath(sn, rn.idx[0])), "NFD 원래 경로로 열림");
-                Snap s3 = store.Snapshot();
                 Result empty = Q(store, "", "", 0);
                 // An empty query returns recent files, marked by the recent flag, and at least
                 // five are expected.
                 Check(empty != null && empty.recent && empty.count >= 5, "빈 검색 = 최근 파일 " + (empty == null ? 0 : empty.count));
                 Snap s4 = store.Snapshot();
                 Query qa = Query.Parse("보", "", 0, true);
-                Result a1 = Search.Run(s4, qa, () => false, null);
+                Result prefixHits = Search.Run(s4, qa, () => false, null);
                 Query qb = Query.Parse("보고서_최", "", 0, true);
-                // a1, the result for 보, is passed as the previous result for the longer text. The
+                // prefixHits, the result for 보, is passed as the previous result for the longer text. The
                 // narrowed search must still find exactly the one name starting 보고서_최.
-                Result a2 = Search.Run(s4, qb, () => false, a1);
-                Check(a2 != null && a2.count == 1, "이어 치기 좁히기");
+                Result narrowed = Search.Run(s4, qb, () => false, prefixHits);
+                Check(narrowed != null && narrowed.count == 1, "이어 치기 좁히기");
 
                 // 동의어 + 종류/날짜 말로 찾기
                 string root2 = Path.Combine(Path.GetTempPath(), "czc_" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -197,17 +195,17 @@ namespace Garrario
                 Func<string, List<string>> names = qq => Names(sq, Search.Run(sq, Query.Parse(qq, "", 0, true), () => false, null));
                 Check(names("주간보고서").Contains("주간 보고서.hwp"), "띄어쓰기 없이 쳐도 (주간보고서 → 주간 보고서)");
                 Check(names("주간_보고서").Contains("주간 보고서.hwp"), "다른 구분 기호 (주간_보고서)");
-                List<string> e2 = names("엑셀 견적서");
+                List<string> excelQuote = names("엑셀 견적서");
                 // 엑셀 acts as a type word here. Together with 견적서, only the xlsx file matches, not
                 // the png whose name contains 엑셀.
-                Check(e2.Count == 1 && e2[0] == "견적서_가나.xlsx", "종류 말 + 낱말 (엑셀 견적서) " + string.Join(",", e2));
-                List<string> e4 = names("엑셀");
+                Check(excelQuote.Count == 1 && excelQuote[0] == "견적서_가나.xlsx", "종류 말 + 낱말 (엑셀 견적서) " + string.Join(",", excelQuote));
+                List<string> excel = names("엑셀");
                 // 엑셀 alone returns both files, with the real spreadsheet ahead of the picture that
                 // merely has the word in its name.
-                Check(e4.Count == 2 && e4[0] == "견적서_가나.xlsx", "「엑셀」 = 엑셀 파일 먼저, 이름에 엑셀 있는 것도 " + string.Join(",", e4));
+                Check(excel.Count == 2 && excel[0] == "견적서_가나.xlsx", "「엑셀」 = 엑셀 파일 먼저, 이름에 엑셀 있는 것도 " + string.Join(",", excel));
                 Check(names("오늘 견적서").Contains("견적서_가나.xlsx"), "날짜 말 (오늘 견적서)");
-                List<string> e5 = names("오늘 엑셀");
-                Check(e5.Count == 2 && e5[0] == "견적서_가나.xlsx", "날짜 말 + 종류 말 = 진짜 엑셀 먼저 (오늘 엑셀) " + string.Join(",", e5));
+                List<string> todayExcel = names("오늘 엑셀");
+                Check(todayExcel.Count == 2 && todayExcel[0] == "견적서_가나.xlsx", "날짜 말 + 종류 말 = 진짜 엑셀 먼저 (오늘 엑셀) " + string.Join(",", todayExcel));
                 // 작년 is a date word that excludes everything here, since the files were all just
                 // written.
                 Check(names("작년 견적서").Count == 0, "날짜 말이 틀리면 안 나옴 (작년 견적서)");
@@ -217,10 +215,10 @@ namespace Garrario
                 // as the zzqq check below shows.
                 Check(names("스크리샷").Contains("스크린샷 2026-11-01 1.png"), "글자 하나 틀려도 (스크리샷)");
                 Check(names("스크린샷.png").Contains("스크린샷 2026-11-01 1.png"), "확장자 붙여 쳐도 (스크린샷.png)");
-                List<string> e3 = names("견본");
+                List<string> sample = names("견본");
                 // Two names contain 견본; the one that equals the query apart from its extension
                 // must rank first.
-                Check(e3.Count == 2 && e3[0] == "견본.png", "이름이 딱 같은 것이 맨 위 (견본) " + string.Join(",", e3));
+                Check(sample.Count == 2 && sample[0] == "견본.png", "이름이 딱 같은 것이 맨 위 (견본) " + string.Join(",", sample));
                 Check(names("zzqq없는것").Count == 0, "없는 것은 오타 찾기로도 안 나옴");
                 // Cleanup failures are ignored so they cannot add a failure.
                 try { Directory.Delete(root2, true); } catch { }
@@ -287,7 +285,6 @@ namespace Garrario
                 Check(rb != null && rb.count == 2, "한영 이어 치기 좁히기 " + (rb == null ? -1 : rb.count));
 
                 // 지운 기록 정리
-                st.Snapshot();
                 Result dr = Q(st, "프로젝트", "folder", 0);
                 // Marking and propagating happen together under st.lk. The checks below expect the
                 // folder's contents to be gone after Compacted, so the deletion must reach its
@@ -392,28 +389,28 @@ namespace Garrario
                 app.net.Start();
                 // Start is followed by a short pause before the first request is sent.
                 Thread.Sleep(300);
-                string bbase = "http://127.0.0.1:17979";
-                Check(HttpCode(bbase + "/", null) == 200, "웹 첫 화면");
+                string baseUrl = "http://127.0.0.1:17979";
+                Check(HttpCode(baseUrl + "/", null) == 200, "웹 첫 화면");
                 // Requests without the X-CZ-Key header get 401, and so does a login with the wrong
                 // PIN.
-                Check(HttpCode(bbase + "/api/search?q=a", null) == 401, "암호 없이 막힘");
-                Check(HttpCode(bbase + "/api/login?pin=111111", null) == 401, "틀린 암호 막힘");
-                Check(HttpCode(bbase + "/api/login?pin=234567", null) == 200, "맞는 암호");
+                Check(HttpCode(baseUrl + "/api/search?q=a", null) == 401, "암호 없이 막힘");
+                Check(HttpCode(baseUrl + "/api/login?pin=111111", null) == 401, "틀린 암호 막힘");
+                Check(HttpCode(baseUrl + "/api/login?pin=234567", null) == 200, "맞는 암호");
                 // The PIN travels in the X-CZ-Key header that Req adds, and the initials search
                 // must return the report name in the body.
-                string body = HttpText(bbase + "/api/search?q=" + Uri.EscapeDataString("ㅂㄱㅅ") + "&all=0", "234567");
+                string body = HttpText(baseUrl + "/api/search?q=" + Uri.EscapeDataString("ㅂㄱㅅ") + "&all=0", "234567");
                 Check(body.Contains("보고서_최종.hwp"), "웹 검색(초성)");
                 string bigp = Path.Combine(root, "큰파일.bin");
-                byte[] dlBody = HttpBytes(bbase + "/api/file?p=" + Uri.EscapeDataString(bigp), "234567", null);
+                byte[] dlBody = HttpBytes(baseUrl + "/api/file?p=" + Uri.EscapeDataString(bigp), "234567", null);
                 Check(dlBody != null && dlBody.Length == big.Length && dlBody[1000] == big[1000], "파일 받기");
                 // AddRange bounds are inclusive, so 1000..1999 is 1000 bytes whose first and last
                 // equal big[1000] and big[1999].
-                byte[] range = HttpBytes(bbase + "/api/file?p=" + Uri.EscapeDataString(bigp), "234567", new long[] { 1000, 1999 });
+                byte[] range = HttpBytes(baseUrl + "/api/file?p=" + Uri.EscapeDataString(bigp), "234567", new long[] { 1000, 1999 });
                 Check(range != null && range.Length == 1000 && range[0] == big[1000] && range[999] == big[1999], "이어 받기(영상 넘기기)");
-                Check(HttpCode(bbase + "/api/file?p=" + Uri.EscapeDataString(@"C:\없는\파일.txt"), "234567") == 404, "없는 파일 404");
+                Check(HttpCode(baseUrl + "/api/file?p=" + Uri.EscapeDataString(@"C:\없는\파일.txt"), "234567") == 404, "없는 파일 404");
                 // A path that climbs out of root with .. must be refused with 404, the same answer
                 // as a missing file.
-                Check(HttpCode(bbase + "/api/file?p=" + Uri.EscapeDataString(root + @"\..\x"), "234567") == 404, "경로 거슬러 오르기 막힘");
+                Check(HttpCode(baseUrl + "/api/file?p=" + Uri.EscapeDataString(root + @"\..\x"), "234567") == 404, "경로 거슬러 오르기 막힘");
                 app.net.Stop();
 
                 // The QR picture is saved next to the log file rather than in the temp folders
@@ -453,7 +450,7 @@ namespace Garrario
                 Thread.Sleep(15);
             }
         }
-        private static void Snap(Control f, string path)
+        private static void SaveShot(Control f, string path)
         {
             // 한 번 그려 배치를 끝낸 뒤, 잠시 기다렸다가 다시 그려 저장한다.
             using (Bitmap sized = new Bitmap(f.Width, f.Height))
@@ -500,11 +497,11 @@ namespace Garrario
             Pump(300);
             f.TestRun("", 0);
             Pump(800);
-            Snap(f, Path.Combine(dir, "main-idle.png"));
+            SaveShot(f, Path.Combine(dir, "main-idle.png"));
             // 갱신 알림 띠도 한 컷
             f.TestUpdBar("9.9.9");
             Pump(300);
-            Snap(f, Path.Combine(dir, "main-update.png"));
+            SaveShot(f, Path.Combine(dir, "main-update.png"));
             f.TestUpdHide();
             // Each row holds the query text, a number parsed and passed to TestRun, and the suffix
             // of the PNG name.
@@ -524,7 +521,7 @@ namespace Garrario
                 // Each query waits 3 seconds before selecting row 1 and 3 more before the picture.
                 f.TestSelect(1);
                 Pump(3000);
-                Snap(f, Path.Combine(dir, "main-" + q[2] + ".png"));
+                SaveShot(f, Path.Combine(dir, "main-" + q[2] + ".png"));
             }
             // 큰 목록 보기와 큰 칸 보기
             f.TestRun("house", 0);
@@ -532,10 +529,10 @@ namespace Garrario
             f.TestView(false, 72);
             f.TestSelect(2);
             Pump(4000);
-            Snap(f, Path.Combine(dir, "main-list-big.png"));
+            SaveShot(f, Path.Combine(dir, "main-list-big.png"));
             f.TestView(true, 300);
             Pump(4000);
-            Snap(f, Path.Combine(dir, "main-grid-300.png"));
+            SaveShot(f, Path.Combine(dir, "main-grid-300.png"));
             f.TestRun("house", 3);
             Pump(1500);
             f.TestSelect(0);
@@ -547,19 +544,19 @@ namespace Garrario
                 Force(v);
                 v.TestLoad();
                 Pump(4000);
-                Snap(v, Path.Combine(dir, "viewer.png"));
+                SaveShot(v, Path.Combine(dir, "viewer.png"));
             }
             using (ConnectForm c = new ConnectForm(app))
             {
                 Force(c);
                 Pump(600);
-                Snap(c, Path.Combine(dir, "connect.png"));
+                SaveShot(c, Path.Combine(dir, "connect.png"));
             }
             using (SettingsForm s = new SettingsForm(app))
             {
                 Force(s);
                 Pump(300);
-                Snap(s, Path.Combine(dir, "settings.png"));
+                SaveShot(s, Path.Combine(dir, "settings.png"));
             }
             // The indexer and server started at the top are stopped here.
             app.idx.Stop();
@@ -582,20 +579,20 @@ namespace Garrario
                     {
                         // A fresh store is built on each of the two runs, so the second run also
                         // starts empty and measures a repeat scan.
-                        Store sc = new Store(1 << 20, 1 << 25);
-                        Scanner bs = new Scanner(sc, new Excludes(Settings.DefaultExcludes));
-                        List<KeyValuePair<int, string>> ssrc = new List<KeyValuePair<int, string>>();
+                        Store store = new Store(1 << 20, 1 << 25);
+                        Scanner scanner = new Scanner(store, new Excludes(Settings.DefaultExcludes));
+                        List<KeyValuePair<int, string>> sources = new List<KeyValuePair<int, string>>();
                         // One source per fixed drive, each paired with the id AddRoot returns.
-                        foreach (string dr in Indexer.FixedDrives()) ssrc.Add(new KeyValuePair<int, string>(bs.AddRoot(dr), dr));
+                        foreach (string dr in Indexer.FixedDrives()) sources.Add(new KeyValuePair<int, string>(scanner.AddRoot(dr), dr));
                         Stopwatch bw = Stopwatch.StartNew();
-                        bs.Run(ssrc, 12);
-                        Snap bsn = sc.Snapshot();
+                        scanner.Run(sources, 12);
+                        Snap bsn = store.Snapshot();
                         Result br = Search.Run(bsn, Query.Parse("a", "", 0, false), () => false, null);
                         long bfiles = 0;
                         // Entries with flag bit 1 clear are counted as files.
                         for (int i = 0; i < bsn.count; i++) if ((bsn.fl[i] & 1) == 0) bfiles++;
                         w("훑기만 " + run + ": " + bsn.count.ToString("N0") + "개 (파일 " + bfiles.ToString("N0")
-                          + ", 폴더 훑음 " + bs.dirs.ToString("N0") + ", 'a' " + br.count.ToString("N0") + ") "
+                          + ", 폴더 훑음 " + scanner.dirs.ToString("N0") + ", 'a' " + br.count.ToString("N0") + ") "
                           + bw.Elapsed.TotalSeconds.ToString("0.0") + "초");
                     }
                     // Returning here skips the indexer timing, so scan-only mode writes only the

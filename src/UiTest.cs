@@ -92,8 +92,8 @@ namespace Garrario
             // A minimal Word package written by hand as a zip: content types, the package
             // relationship and one paragraph. The phrase 별빛망원경 appears only inside this document
             // body and never in a file name.
-            string dx = Path.Combine(root, "자료\\계약.docx");
-            using (var fs = new FileStream(dx, FileMode.Create))
+            string docxPath = Path.Combine(root, "자료\\계약.docx");
+            using (var fs = new FileStream(docxPath, FileMode.Create))
             using (var za = new ZipArchive(fs, ZipArchiveMode.Create))
             {
                 Action<string, string> add = (n, c) =>
