@@ -559,8 +559,8 @@ namespace Garrario
                 rq.Proxy = null; rq.Timeout = 5000;
                 rq.Headers["X-CZ-Key"] = cfg.pin;
                 var d = GetJson(rq);
-                string e2 = p.id + "\t" + d["relayId"] + "\t" + d["key"] + "\t" + Convert.ToString(d["name"]).Replace("\t", " ");
-                lock (cfg) { cfg.peerRelays.RemoveAll(e => e.StartsWith(p.id + "\t")); cfg.peerRelays.Add(e2); }
+                string entry = p.id + "\t" + d["relayId"] + "\t" + d["key"] + "\t" + Convert.ToString(d["name"]).Replace("\t", " ");
+                lock (cfg) { cfg.peerRelays.RemoveAll(e => e.StartsWith(p.id + "\t")); cfg.peerRelays.Add(entry); }
                 cfg.Save();
                 app.Log("바깥 짝 맺음: " + p.name);
             }

@@ -105,8 +105,7 @@ namespace Garrario
                 }
             }
             blockedIps = ips; blockedNets = nets;
-            string s2 = names.Count == 0 ? "" : "공용 네트워크: " + string.Join(", ", names);
-            describe = s2;
+            describe = names.Count == 0 ? "" : "공용 네트워크: " + string.Join(", ", names);
         }
 
         /// <summary>이 프로세스가 쓰는 주소가 공용 어댑터의 것인가.</summary>

@@ -11,9 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -151,7 +149,7 @@ namespace Garrario
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = method;
             req.KeepAlive = true;
-            req.UserAgent = "Garrario/1.3.2";
+            req.UserAgent = "Garrario/" + App.Version;
             try { if (req.ServicePoint.ConnectionLimit < 64) req.ServicePoint.ConnectionLimit = 64; } catch { }
             req.Headers["X-CZ-Id"] = app.cfg.relayId;
             req.Headers["X-CZ-Secret"] = app.cfg.relaySecret;
@@ -229,14 +227,14 @@ namespace Garrario
                 // allows 30 s to connect and a 10-minute read timeout for large uploads.
                 r.bodyFn = delegate { var q = Make(Base + "/pc/body/" + rid, "GET"); q.Timeout = 30000; q.ReadWriteTimeout = 600000; return q.GetResponse().GetResponseStream(); };
 
-                var q2 = Make(Base + "/pc/reply/" + rid, "POST");
-                q2.SendChunked = true;                                  // 길이를 모른 채 흘려 보냅니다
-                q2.AllowWriteStreamBuffering = false;                   // 메모리에 쌓지 않고 곧바로 보냅니다
-                q2.ContentType = "application/octet-stream";
+                var reply = Make(Base + "/pc/reply/" + rid, "POST");
+                reply.SendChunked = true;                                  // 길이를 모른 채 흘려 보냅니다
+                reply.AllowWriteStreamBuffering = false;                   // 메모리에 쌓지 않고 곧바로 보냅니다
+                reply.ContentType = "application/octet-stream";
                 // The one-hour ReadWriteTimeout lets a long download stream through without being
                 // cut off.
-                q2.Timeout = 30000; q2.ReadWriteTimeout = 3600000;
-                using (var o = q2.GetRequestStream())
+                reply.Timeout = 30000; reply.ReadWriteTimeout = 3600000;
+                using (var o = reply.GetRequestStream())
                 {
                     // Whatever HandleRemote writes to r.s goes straight to the relay as the reply
                     // body for this rid. Closing the stream at the end of the using finishes the
@@ -246,7 +244,7 @@ namespace Garrario
                 }
                 // The relay's answer is read only after the stream is closed. Served is counted
                 // only if that succeeds, and a failed reply is logged, not retried.
-                using (q2.GetResponse()) { }
+                using (reply.GetResponse()) { }
                 System.Threading.Interlocked.Increment(ref served);
             }
             catch (Exception ex) { app.Log("바깥 요청 처리 실패: " + ex.Message); }
@@ -360,9 +358,6 @@ namespace Garrario
             };
             p.Controls.Add(trustBtn); p.Controls.Add(winBtn);
         }
-        /// <summary>
-        /// Declared after BuildLan, which is fine in C#: fields exist before any method runs.
-        /// </summary>
         Button trustBtn, winBtn;
 
         void BuildOut()
@@ -524,8 +519,7 @@ namespace Garrario
             // No Wi-Fi is assumed only when some network is blocked and the main address fell back
             // to loopback.
             bool nowifi = PublicNet.AnyBlocked && ip == "127.0.0.1";
-            int pt = app.net.boundPort;
-            string url = "http://" + ip + ":" + pt + "/";
+            string url = "http://" + ip + ":" + app.net.boundPort + "/";
             if (app.net.httpError != null)
             {
                 lanAddr.Text = "연결이 꺼져 있어요 — " + app.net.httpError;

@@ -232,7 +232,7 @@ namespace Garrario {
 
         void BuildInfo() {
             var pg = new Page(tabs, "정보", W);
-            pg.Head("찾아줌 1.3.2");
+            pg.Head("찾아줌 " + App.Version);
             autoUpd = pg.Check("새 버전이 나오면 미리 받아 두기 (누르면 바로 바뀌고, 안 눌러도 다음에 켤 때 바뀌어요)", app.cfg.autoUpdate);
             pg.Btn("지금 새 판 확인", T.D(160), delegate(object s, EventArgs e) {
                 // Passes true to the update check delegate when one is set, otherwise the button

@@ -46,7 +46,7 @@ namespace Garrario {
             // Manual checks and the install-now action go onto the thread pool, so the UI thread
             // never waits on the network.
             app.checkUpdate = manual => ThreadPool.QueueUserWorkItem(_ => Check(manual));
-            app.updateStatus = () => "지금 판 1.3.2" + (status.Length > 0 ? " · " + status : "");
+            app.updateStatus = () => "지금 판 " + App.Version + (status.Length > 0 ? " · " + status : "");
             app.updateNow = fail => ThreadPool.QueueUserWorkItem(_ => Now(fail));
             // The first check runs after 30000 ms (30 seconds) and then every 10800000 ms (three
             // hours); these checks pass manual=false, so an error clears status instead of showing
@@ -83,7 +83,7 @@ namespace Garrario {
         /// <summary>
         /// With auto-update on, every check applies; with it off, only manual checks do.
         /// </summary>
-        public void Check(bool manual) { Check(manual, app.cfg.autoUpdate ? true : manual); }
+        public void Check(bool manual) { Check(manual, app.cfg.autoUpdate || manual); }
         public void Check(bool manual, bool apply) {
             lock (this) { if (busy) return; busy = true; }
             try {
@@ -92,7 +92,7 @@ namespace Garrario {
                 // The ticks query value makes each request URL different, so a cache along the way
                 // cannot return an old feed.
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Feed + "?t=" + DateTime.Now.Ticks);
-                req.Timeout = 15000; req.UserAgent = "Garrario/1.3.2";
+                req.Timeout = 15000; req.UserAgent = "Garrario/" + App.Version;
                 Dictionary<string, object> d;
                 using (WebResponse resp = req.GetResponse())
                 using (StreamReader sr = new StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
@@ -101,9 +101,9 @@ namespace Garrario {
                 // in the catch below. The hash is lowercased to match the lowercase hex computed
                 // later.
                 string ver = Convert.ToString(d["version"]), url = Convert.ToString(d["url"]), sha = Convert.ToString(d["sha256"]).ToLowerInvariant();
-                // The feed version is compared against the running version 1.3.2, and an equal or
+                // The feed version is compared against the running version (App.Version), and an equal or
                 // older version ends the check here.
-                if (Cmp(ver, "1.3.2") <= 0) { status = "최신 판이에요 (" + DateTime.Now.ToString("HH:mm") + " 확인)"; return; }
+                if (Cmp(ver, App.Version) <= 0) { status = "최신 판이에요 (" + DateTime.Now.ToString("HH:mm") + " 확인)"; return; }
                 // This version was already copied in during this run, so it is not downloaded
                 // again.
                 if (ready == ver) { status = "새 판 " + ver + " 준비됨 — 다시 켜면 바뀌어요"; return; }
@@ -119,7 +119,7 @@ namespace Garrario {
                 // overwrites an earlier one.
                 string zip = Path.Combine(dir, "garrario-" + ver + ".zip");
                 HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(url);
-                rq.Timeout = 30000; rq.ReadWriteTimeout = 120000; rq.UserAgent = "Garrario/1.3.2";
+                rq.Timeout = 30000; rq.ReadWriteTimeout = 120000; rq.UserAgent = "Garrario/" + App.Version;
                 using (WebResponse resp = rq.GetResponse())
                 using (Stream s = resp.GetResponseStream())
                 using (FileStream f = File.Create(zip)) s.CopyTo(f);
