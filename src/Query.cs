@@ -10,21 +10,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
 using System.Text;
-using System.Linq;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using System.Text.RegularExpressions;
-using System.Management;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using Microsoft.Win32.SafeHandles;
-using Microsoft.VisualBasic;
 using System.Globalization;
-using System.IO.Compression;
 
 namespace Garrario
 {
@@ -446,21 +434,21 @@ namespace Garrario
                         // The Soft entry keeps the full token's bytes, with the extension set
                         // found for the trimmed word.
                         if (SoftType.TryGetValue(bare, out tv))
-                        { Query.Soft sf = new Query.Soft(); sf.word = B(tl); sf.exts = SoftExts(tv); sf.label = bare; q.soft.Add(sf); q.hl.Add(tl); q.info.Add(bare + " 파일"); fk.Append("s:").Append(lc).Append('|'); continue; }
+                        { Soft sf = new Soft(); sf.word = B(tl); sf.exts = SoftExts(tv); sf.label = bare; q.soft.Add(sf); q.hl.Add(tl); q.info.Add(bare + " 파일"); fk.Append("s:").Append(lc).Append('|'); continue; }
                         uint blo, bhi;
                         // SoftDate gets the lower-cased token.
                         if (SoftDate(lc, out blo, out bhi))
-                        { Query.Soft sf = new Query.Soft(); sf.word = B(tl); sf.minT = blo; sf.maxT = bhi; sf.label = tl; q.soft.Add(sf); q.hl.Add(tl); q.info.Add(tl + " 바뀐 것"); fk.Append("s:").Append(lc).Append('|'); continue; }
+                        { Soft sf = new Soft(); sf.word = B(tl); sf.minT = blo; sf.maxT = bhi; sf.label = tl; q.soft.Add(sf); q.hl.Add(tl); q.info.Add(tl + " 바뀐 것"); fk.Append("s:").Append(lc).Append('|'); continue; }
                         int dot = tl.LastIndexOf('.');
                         // Only endings of 1 to 5 characters after the last dot are considered.
                         if (dot > 0 && dot < tl.Length - 1 && tl.Length - dot - 1 <= 5)
                         {
-                            string multi = tl.Substring(dot + 1);
-                            bool letters = true, hasL = false;
-                            foreach (char c2 in multi) { if (c2 > 127 || !char.IsLetterOrDigit(c2)) letters = false; if (char.IsLetter(c2)) hasL = true; }
+                            string ending = tl.Substring(dot + 1);
+                            bool letters = true, hasLetter = false;
+                            foreach (char c2 in ending) { if (c2 > 127 || !char.IsLetterOrDigit(c2)) letters = false; if (char.IsLetter(c2)) hasLetter = true; }
                             // "report.pdf" becomes two terms, "report" and ".pdf". Endings without
                             // letters ("v1.2") or after a double dot stay one word.
-                            if (letters && hasL && tl[dot - 1] != '.') { AddTerm(q, tl.Substring(0, dot)); AddTerm(q, tl.Substring(dot)); continue; }
+                            if (letters && hasLetter && tl[dot - 1] != '.') { AddTerm(q, tl.Substring(0, dot)); AddTerm(q, tl.Substring(dot)); continue; }
                         }
                     }
                     // A token made only of initial consonants becomes a pattern of ChoIndex values
@@ -517,14 +505,14 @@ namespace Garrario
             }
 
             // The type argument applies only when no type: token was given.
-            string k2 = kind ?? q.type;
-            if (k2 == "folder") q.dirsOnly = true;
-            else if (k2 == "file") q.filesOnly = true;
-            else if (k2.Length > 0 && TypeExt.ContainsKey(k2))
+            string typeKey = kind ?? q.type;
+            if (typeKey == "folder") q.dirsOnly = true;
+            else if (typeKey == "file") q.filesOnly = true;
+            else if (typeKey.Length > 0 && TypeExt.ContainsKey(typeKey))
             {
                 q.filesOnly = true;
                 HashSet<ulong> set = new HashSet<ulong>();
-                foreach (string x in TypeExt[k2].Split(' ')) set.Add(ExtKey(x));
+                foreach (string x in TypeExt[typeKey].Split(' ')) set.Add(ExtKey(x));
                 // A type and explicit extensions are intersected: type pic with ext:png;txt keeps
                 // only png. When nothing is shared, the set gets the single key 1 instead of being
                 // left empty.
@@ -555,9 +543,8 @@ namespace Garrario
             List<string> words = new List<string>();
             foreach (string p in t.Split('|'))
             {
-                string trimmed = p.Trim();
-                if (trimmed.Length == 0) continue;
-                string seg = trimmed;
+                string seg = p.Trim();
+                if (seg.Length == 0) continue;
                 if (!words.Contains(seg)) words.Add(seg);
                 bool ascii = true;
                 foreach (char c in seg) if (!(c >= 'a' && c <= 'z') && !(c >= 'A' && c <= 'Z')) { ascii = false; break; }
@@ -565,8 +552,8 @@ namespace Garrario
                 // recorded in notes.
                 if (ascii && seg.Length >= 2)
                 {
-                    string kot = Hangul.EngToKor(seg, true);
-                    if (kot != null && !words.Contains(kot)) { words.Add(kot); q.notes.Add(seg + " → " + kot); }
+                    string kor = Hangul.EngToKor(seg, true);
+                    if (kor != null && !words.Contains(kor)) { words.Add(kor); q.notes.Add(seg + " → " + kor); }
                 }
                 else
                 {
@@ -582,10 +569,10 @@ namespace Garrario
             }
             // Looking up synonyms over a snapshot expands only one level. "카톡" adds kakaotalk and
             // 카카오톡, but 카카오톡's own synonyms are not looked up.
-            if (!Search.Classic) foreach (string region in words.ToArray())
+            if (!Search.Classic) foreach (string word in words.ToArray())
                 {
                     string[] extra;
-                    if (Syn.TryGetValue(region, out extra)) foreach (string s in extra) if (!words.Contains(s)) words.Add(s);
+                    if (Syn.TryGetValue(word, out extra)) foreach (string s in extra) if (!words.Contains(s)) words.Add(s);
                 }
             // Returning before adding anything keeps inc, loose, fuzzy and fuzzyHalf
             // index-aligned.
