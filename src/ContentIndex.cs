@@ -216,11 +216,11 @@ namespace Garrario {
             // loop early.
             Parallel.ForEach(snapshot, delegate(Doc d, ParallelLoopState state) {
                 if (cancel()) { state.Stop(); return; }
-                foreach (var alt in terms) {
-                    bool all2 = false;
-                    foreach (var alt2 in alt) { if (Search.IndexOfFold(d.text, 0, d.text.Length, alt2) >= 0) { all2 = true; break; } }
+                foreach (var variants in terms) {
+                    bool found = false;
+                    foreach (var variant in variants) { if (Search.IndexOfFold(d.text, 0, d.text.Length, variant) >= 0) { found = true; break; } }
                     // No alternative in this group matched, so the document is left out.
-                    if (!all2) return;
+                    if (!found) return;
                 }
                 hits.Add(d.path);
             });
@@ -238,19 +238,19 @@ namespace Garrario {
             if (q == null || path == null) return null; Doc d;
             lock (lk) { if (!docs.TryGetValue(path, out d)) return null; }
             // The first alternative that occurs in the document decides the snippet.
-            foreach (var alt in Terms(q)) foreach (var alt2 in alt) {
-                int at = Search.IndexOfFold(d.text, 0, d.text.Length, alt2);
+            foreach (var variants in Terms(q)) foreach (var variant in variants) {
+                int at = Search.IndexOfFold(d.text, 0, d.text.Length, variant);
                 if (at < 0) continue;
                 // Takes 60 bytes before the match and 90 after it. The loops below then push each
                 // edge outward past UTF-8 continuation bytes (10xxxxxx), so no character is split;
                 // a three-byte Hangul syllable stays whole.
-                int a = Math.Max(0, at - 60), b = Math.Min(d.text.Length, at + alt2.Length + 90);
+                int a = Math.Max(0, at - 60), b = Math.Min(d.text.Length, at + variant.Length + 90);
                 while (a > 0 && (d.text[a] & 0xC0) == 0x80) a--;
                 while (b < d.text.Length && (d.text[b] & 0xC0) == 0x80) b++;
                 // Line breaks and tabs become spaces so the snippet fits on one row.
-                string s2 = Encoding.UTF8.GetString(d.text, a, b - a).Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ');
+                string text = Encoding.UTF8.GetString(d.text, a, b - a).Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ');
                 // An ellipsis marks each side where text was cut off.
-                return (a > 0 ? "…" : "") + s2.Trim() + (b < d.text.Length ? "…" : "");
+                return (a > 0 ? "…" : "") + text.Trim() + (b < d.text.Length ? "…" : "");
             }
             return null;
         }

@@ -44,12 +44,12 @@ sealed class FolderStats {
             // added to its parent, which holds when every entry comes after its parent.
             for (int i = s.count - 1; i >= 0; i--) {
                 if ((s.fl[i] & 2) != 0) continue;
-                int fa = s.par[i];
-                if (fa >= 0) {
-                    fs.kids[fa]++;
+                int parent = s.par[i];
+                if (parent >= 0) {
+                    fs.kids[parent]++;
                     // A folder passes on its accumulated subtree total, a file its own size, with
                     // negative sizes counted as zero.
-                    fs.size[fa] += (s.fl[i] & 1) != 0 ? fs.size[i] : Math.Max(0L, s.size[i]);
+                    fs.size[parent] += (s.fl[i] & 1) != 0 ? fs.size[i] : Math.Max(0L, s.size[i]);
                 }
             }
             last = fs;

@@ -78,12 +78,12 @@ internal sealed class Indexer {
         // A new drive is scanned at low priority into its own small Store, so the live store is
         // locked only for the short Append. Any stale root with the same name is marked deleted
         // first so it is not listed twice.
-        var bst=new Store(1<<14,1<<18);
-        var sc=new Scanner(bst,ex??new Excludes(null));sc.lowPriority=true;
+        var driveStore=new Store(1<<14,1<<18);
+        var sc=new Scanner(driveStore,ex??new Excludes(null));sc.lowPriority=true;
         int ri=sc.AddRoot(r);sc.Run(new List<KeyValuePair<int,string>>{new KeyValuePair<int,string>(ri,r)},4);
-        lock(evLk){var st=store;lock(st.lk){int k=FindRoot(st,r);if(k>=0){st.MarkDeleted(k);st.Propagate();}st.Append(bst);}}
+        lock(evLk){var st=store;lock(st.lk){int k=FindRoot(st,r);if(k>=0){st.MarkDeleted(k);st.Propagate();}st.Append(driveStore);}}
         StartWatch(new List<string>{r});
-        log("드라이브 더함: "+r+" "+bst.count.ToString("N0")+"개");}
+        log("드라이브 더함: "+r+" "+driveStore.count.ToString("N0")+"개");}
       phase="실시간 감시 중";}catch(Exception e){log("드라이브 바뀜 처리 실패: "+e.Message);}finally{driveBusy=false;}});th.IsBackground=true;th.Start();
   }
   /// <summary>
@@ -357,8 +357,8 @@ internal sealed class Indexer {
     if(s.par[i]<0)return;
     Nat.FIND_DATA fd;
     if(!Nat.Stat(path,out fd)){
-      bool ex2;try{ex2=File.Exists(path)||Directory.Exists(path);}catch{ex2=true;}
-      if(!ex2)s.MarkDeleted(i);
+      bool exists;try{exists=File.Exists(path)||Directory.Exists(path);}catch{exists=true;}
+      if(!exists)s.MarkDeleted(i);
       return;}
     if((s.fl[i]&1)==0)s.size[i]=(long)fd.sizeHigh<<32|fd.sizeLow;
     s.time[i]=Nat.Unix(fd.wtime);

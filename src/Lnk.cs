@@ -160,8 +160,7 @@ namespace Garrario
                 // Paths are compared ignoring case, so links to "C:\A.txt" and "c:\a.txt" yield
                 // one entry, the newer one because of the sort.
                 HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                DirectoryInfo di = new DirectoryInfo(recent);
-                FileInfo[] links = di.GetFiles("*.lnk");
+                FileInfo[] links = new DirectoryInfo(recent).GetFiles("*.lnk");
                 // 최근에 연 항목이 먼저 오게 수정 시각 역순으로 정렬한다.
                 Array.Sort(links, delegate(FileInfo p, FileInfo q)
                 {

@@ -40,7 +40,7 @@ internal static class Nat {
       return true;
     }catch{return false;}
   }
-  public static uint Unix(long ft){long s=(ft-116444736000000000L)/10000000L;return s<0?0u:s>uint.MaxValue?uint.MaxValue:(uint)s;}
+  public static uint Unix(long ft){long s=(ft-116444736000000000L)/TimeSpan.TicksPerSecond;return s<0?0u:s>uint.MaxValue?uint.MaxValue:(uint)s;}
   public static uint Now()=>Unix(DateTime.UtcNow.ToFileTimeUtc());
 }
 internal static class Mem {
