@@ -274,9 +274,9 @@ namespace Garrario {
         // 같은 결과인가 — 같은 목록이면 줄 번호로, 목록이 바뀌었으면 전체 경로로 비교한다
         static bool Same(Result a, Result b) {
             if (a == null || b == null || a.count != b.count) return false;
-            bool st = ReferenceEquals(a.snap.st, b.snap.st);
+            bool sameStore = ReferenceEquals(a.snap.st, b.snap.st);
             for (int i = 0; i < a.count; i++)
-                if (st ? a.idx[i] != b.idx[i] : Store.FullPath(a.snap, a.idx[i]) != Store.FullPath(b.snap, b.idx[i])) return false;
+                if (sameStore ? a.idx[i] != b.idx[i] : Store.FullPath(a.snap, a.idx[i]) != Store.FullPath(b.snap, b.idx[i])) return false;
             return true;
         }
 
@@ -438,7 +438,7 @@ namespace Garrario {
         }
 
         void SortOrder() {
-            var rows = order.Select(v => v).ToArray();
+            var rows = order.ToArray();
             var d = new RowData[rows.Length];
             for (int i = 0; i < d.Length; i++) d[i] = RowAt(i);
             Comparison<RowData> c;

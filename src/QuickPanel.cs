@@ -67,7 +67,7 @@ internal sealed class QuickPanel : Control
         g.Clear(BackColor);
         // Cleared on every paint so that only regions drawn this time can be hovered or clicked.
         hits.Clear();
-        var ctl = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine;
+        var flags = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine;
         int W = Width;
 
         int gap = T.D(12);
@@ -89,10 +89,10 @@ internal sealed class QuickPanel : Control
         int y = Math.Max(T.D(16), (Height - blockH) / 2);
 
         TextRenderer.DrawText(g, head, T.F(15, true), new Rectangle(0, y, W, hH), T.Fg,
-            ctl | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            flags | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         y += hH;
         TextRenderer.DrawText(g, lead, T.Body, new Rectangle(T.D(10), y, W - T.D(20), lH), T.Sub,
-            ctl | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            flags | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         y += lH + T.D(18);
 
         for (int i = 0; i < tiles.Count; i++)
@@ -117,9 +117,9 @@ internal sealed class QuickPanel : Control
             int tx = ir.Right + T.D(12);
             int tr = r.Right - tx - T.D(10);
             TextRenderer.DrawText(g, t.title, T.BodyB, new Rectangle(tx, r.Y + T.D(12), tr, T.D(22)), T.Fg,
-                ctl | TextFormatFlags.VerticalCenter);
+                flags | TextFormatFlags.VerticalCenter);
             TextRenderer.DrawText(g, t.sub, T.Small, new Rectangle(tx, r.Y + T.D(34), tr, T.D(20)), T.Sub,
-                ctl | TextFormatFlags.VerticalCenter);
+                flags | TextFormatFlags.VerticalCenter);
         }
 
         y += gridH + T.D(26);
@@ -129,8 +129,8 @@ internal sealed class QuickPanel : Control
 
     private int ChipRow(Graphics g, string label, List<Chip> list, int x0, int w, int y)
     {
-        var ctl = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
-        TextRenderer.DrawText(g, label, T.Small, new Rectangle(x0, y, w, T.D(20)), T.Sub, ctl);
+        var flags = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
+        TextRenderer.DrawText(g, label, T.Small, new Rectangle(x0, y, w, T.D(20)), T.Sub, flags);
         y += T.D(24);
         int x = x0, ch = T.D(30);
         foreach (var c in list)
@@ -148,7 +148,7 @@ internal sealed class QuickPanel : Control
                 using (var bd = new Pen(hover == slot ? T.Acc : T.Line, T.D(1f))) g.DrawPath(bd, p);
             }
             TextRenderer.DrawText(g, c.text, T.Body, r, hover == slot ? T.Acc : T.Fg,
-                ctl | TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis);
+                flags | TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis);
             x += cw + T.D(8);
         }
         // Returns the top of the next row, leaving a T.D(16) gap below the chips.

@@ -171,14 +171,14 @@ namespace Garrario {
             }
         }
         // 늦게 생성될 수 있다 — 매번 새로 뽑는다
-        private object O { get { return GetOcx(); } }
+        private object Ocx { get { return GetOcx(); } }
         /// <summary>
-        /// G reads a property, S sets one and C invokes a method, each by name on whatever object
-        /// the control returns.
+        /// GetProp reads a property, SetProp sets one and Call invokes a method, each by name on
+        /// whatever object the control returns.
         /// </summary>
-        private static object G(object o, string n) { return o.GetType().InvokeMember(n, System.Reflection.BindingFlags.GetProperty, null, o, null); }
-        private static void S(object o, string n, object v) { o.GetType().InvokeMember(n, System.Reflection.BindingFlags.SetProperty, null, o, new object[] { v }); }
-        private static void C(object o, string n, params object[] a) { o.GetType().InvokeMember(n, System.Reflection.BindingFlags.InvokeMethod, null, o, a); }
+        private static object GetProp(object o, string n) { return o.GetType().InvokeMember(n, System.Reflection.BindingFlags.GetProperty, null, o, null); }
+        private static void SetProp(object o, string n, object v) { o.GetType().InvokeMember(n, System.Reflection.BindingFlags.SetProperty, null, o, new object[] { v }); }
+        private static void Call(object o, string n, params object[] a) { o.GetType().InvokeMember(n, System.Reflection.BindingFlags.InvokeMethod, null, o, a); }
         public void Play(string url, bool mute, bool controls, bool loop) { Play(url, mute, controls, loop, true); }
         /// <summary>
         /// Sets display and settings before URL so mute, autoStart and loop are in force when
@@ -186,22 +186,22 @@ namespace Garrario {
         /// </summary>
         public void Play(string url, bool mute, bool controls, bool loop, bool auto) {
             try {
-                object o = O; if (o == null) return;
-                S(o, "uiMode", controls ? "full" : "none");
-                S(o, "stretchToFit", true);
-                S(o, "enableContextMenu", false);
-                object s = G(o, "settings");
-                S(s, "mute", mute); S(s, "autoStart", auto);
-                C(s, "setMode", "loop", loop);
+                object o = Ocx; if (o == null) return;
+                SetProp(o, "uiMode", controls ? "full" : "none");
+                SetProp(o, "stretchToFit", true);
+                SetProp(o, "enableContextMenu", false);
+                object s = GetProp(o, "settings");
+                SetProp(s, "mute", mute); SetProp(s, "autoStart", auto);
+                Call(s, "setMode", "loop", loop);
                 // Volume is set only when not muted.
-                if (!mute) S(s, "volume", 70);
-                S(o, "URL", url);
+                if (!mute) SetProp(s, "volume", 70);
+                SetProp(o, "URL", url);
             } catch { }
         }
         /// <summary>
         /// Stops through the controls object, then clears URL; failures are ignored.
         /// </summary>
-        public void StopPlay() { try { object o = O; if (o != null) { C(G(o, "controls"), "stop"); S(o, "URL", ""); } } catch { } }
+        public void StopPlay() { try { object o = Ocx; if (o != null) { Call(GetProp(o, "controls"), "stop"); SetProp(o, "URL", ""); } } catch { } }
     }
     // "글자"가 아니라 "사진 상자" — 열·행을 계산하고 보이는 칸만 그린다
     internal sealed class ThumbGrid : Control {
@@ -374,7 +374,7 @@ namespace Garrario {
                 if (box.Width < 40) sz = Math.Min(box.Width, T.D(16));   // 작은 칸에서는 칸에 맞춰 줄인다
                 g.DrawImage(ic, new Rectangle(box.X + (box.Width - sz) / 2, box.Y + (box.Height - sz) / 2, sz, sz));
             }
-            if (Media.IsVid(d.Ext) && box.Width >= 40) PlayBadge(g, new Rectangle(box.X, box.Y, box.Width, box.Height));
+            if (Media.IsVid(d.Ext) && box.Width >= 40) PlayBadge(g, box);
         }
         // 반투명 원 위에 재생 삼각형
         private static void PlayBadge(Graphics g, Rectangle rr) {
