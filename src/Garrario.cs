@@ -5,11 +5,9 @@
  * build sits in a static field shared by all callers.
  */
 using System;
-using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
 namespace Garrario {

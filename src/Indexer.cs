@@ -7,7 +7,6 @@
  * rescans, drive checks and compaction.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;

@@ -10,7 +10,6 @@ using System;
 using System.IO;
 using System.Drawing;
 using System.Threading;
-using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Collections.Generic;
 

@@ -9,23 +9,16 @@
  */
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Drawing.Text;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace Garrario
 {
