@@ -228,8 +228,8 @@ namespace Garrario
                 r.bodyFn = delegate { var q = Make(Base + "/pc/body/" + rid, "GET"); q.Timeout = 30000; q.ReadWriteTimeout = 600000; return q.GetResponse().GetResponseStream(); };
 
                 var reply = Make(Base + "/pc/reply/" + rid, "POST");
-                reply.SendChunked = true;                                  // 길이를 모른 채 흘려 보냅니다
-                reply.AllowWriteStreamBuffering = false;                   // 메모리에 쌓지 않고 곧바로 보냅니다
+                reply.SendChunked = true;                               // 길이를 모른 채 흘려 보냅니다
+                reply.AllowWriteStreamBuffering = false;                // 메모리에 쌓지 않고 곧바로 보냅니다
                 reply.ContentType = "application/octet-stream";
                 // The one-hour ReadWriteTimeout lets a long download stream through without being
                 // cut off.

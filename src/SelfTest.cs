@@ -164,8 +164,8 @@ namespace Garrario
                 Query qa = Query.Parse("보", "", 0, true);
                 Result prefixHits = Search.Run(s4, qa, () => false, null);
                 Query qb = Query.Parse("보고서_최", "", 0, true);
-                // prefixHits, the result for 보, is passed as the previous result for the longer text. The
-                // narrowed search must still find exactly the one name starting 보고서_최.
+                // prefixHits, the result for 보, is passed as the previous result for the longer
+                // text. The narrowed search must still find exactly the one name starting 보고서_최.
                 Result narrowed = Search.Run(s4, qb, () => false, prefixHits);
                 Check(narrowed != null && narrowed.count == 1, "이어 치기 좁히기");
 

@@ -101,8 +101,8 @@ namespace Garrario {
                 // in the catch below. The hash is lowercased to match the lowercase hex computed
                 // later.
                 string ver = Convert.ToString(d["version"]), url = Convert.ToString(d["url"]), sha = Convert.ToString(d["sha256"]).ToLowerInvariant();
-                // The feed version is compared against the running version (App.Version), and an equal or
-                // older version ends the check here.
+                // The feed version is compared against the running version, App.Version, and an
+                // equal or older version ends the check here.
                 if (Cmp(ver, App.Version) <= 0) { status = "최신 판이에요 (" + DateTime.Now.ToString("HH:mm") + " 확인)"; return; }
                 // This version was already copied in during this run, so it is not downloaded
                 // again.
