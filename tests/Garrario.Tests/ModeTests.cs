@@ -90,16 +90,7 @@ namespace Garrario.Tests
             File.WriteAllText(Path.Combine(tmp, "data", "settings.json"), "{\"port\":" + port + ",\"pin\":\"246810\",\"web\":true,\"publicBlock\":false,\"contentDirs\":["
                 + new JavaScriptSerializer().Serialize(docs) + "]}");
             string api = "http://127.0.0.1:" + port + "/api/", body = null, file = null;
-            Func<string, string> get = u =>
-            {
-                try
-                {
-                    var rq = (HttpWebRequest)WebRequest.Create(api + u);
-                    rq.Proxy = null; rq.Headers["X-CZ-Key"] = "246810";
-                    using (var r = rq.GetResponse()) using (var sr = new StreamReader(r.GetResponseStream())) return sr.ReadToEnd();
-                }
-                catch { return null; }
-            };
+            Func<string, string> get = u => { var r = NetTests.Http("GET", api + u, NetTests.Pin("246810")); return r.code == 200 ? r.Text : null; };
             using (var p = Start("--serve 25"))
             {
                 var sw = Stopwatch.StartNew();

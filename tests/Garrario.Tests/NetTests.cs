@@ -84,10 +84,10 @@ namespace Garrario.Tests
         string Dir(string name) { string d = Path.Combine(tmp, name); Directory.CreateDirectory(d); return d; }
         static bool Wait(Func<bool> f, int ms) { var sw = Stopwatch.StartNew(); while (sw.ElapsedMilliseconds < ms) { if (f()) return true; Thread.Sleep(100); } return f(); }
         static string Lan(App a) { return "http://127.0.0.1:" + a.cfg.port + "/"; }
-        static Dictionary<string, string> Pin(string p) { return new Dictionary<string, string> { { "X-CZ-Key", p } }; }
+        internal static Dictionary<string, string> Pin(string p) { return new Dictionary<string, string> { { "X-CZ-Key", p } }; }
 
-        sealed class Resp { public int code; public byte[] body = new byte[0]; public WebHeaderCollection h; public string Text { get { return Encoding.UTF8.GetString(body); } } }
-        static Resp Http(string method, string url, Dictionary<string, string> hs = null, byte[] body = null, CookieContainer jar = null, long[] range = null)
+        internal sealed class Resp { public int code; public byte[] body = new byte[0]; public WebHeaderCollection h; public string Text { get { return Encoding.UTF8.GetString(body); } } }
+        internal static Resp Http(string method, string url, Dictionary<string, string> hs = null, byte[] body = null, CookieContainer jar = null, long[] range = null)
         {
             var r = (HttpWebRequest)WebRequest.Create(url);
             r.Method = method; r.Proxy = null; r.Timeout = 20000; r.ReadWriteTimeout = 20000; r.AllowAutoRedirect = false; r.CookieContainer = jar;
